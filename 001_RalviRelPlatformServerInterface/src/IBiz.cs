@@ -1,4 +1,4 @@
-using RalviRel.Platform.Server.Common.Models;
+using static RalviRel.Platform.Server.Common.Models;
 using System.ServiceModel;
 
 namespace RalviRel.Platform.Server.Interface

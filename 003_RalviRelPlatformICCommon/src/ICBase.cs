@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.ServiceModel;
-using RalviRel.Platform.Server.Common.Models;
+using static RalviRel.Platform.Server.Common.Models;
 using RalviRel.Platform.Server.Common;
 
 namespace RalviRel.Platform.IC.Common
@@ -30,8 +30,8 @@ namespace RalviRel.Platform.IC.Common
                     Mode = SecurityMode.None
                 }
             }, ea);
-            System.ServiceModel.Description.ClientCredentials cc = channelFactory.Endpoint.EndpointBehaviors.Find<System.ServiceModel.Description.ClientCredentials>();
-            channelFactory.Endpoint.EndpointBehaviors.Remove(cc);
+            System.ServiceModel.Description.ClientCredentials cc = channelFactory.Endpoint.Behaviors.Find<System.ServiceModel.Description.ClientCredentials>();
+            channelFactory.Endpoint.Behaviors.Remove(cc);
             T result = channelFactory.CreateChannel();
             return result;
 

@@ -7,7 +7,7 @@ namespace RalviRel.Platform.Server.Common
 {
     public class SFunction
     {
-        static string _StrConfigFileName = "A0Platform_DB.xml";
+        static string _StrConfigFileName = "A0Platform_DB.XMl";
         #region 获取配置
         /// <summary>
         /// 获取配置
