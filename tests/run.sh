@@ -2,5 +2,6 @@
 # Builds everything and runs all tests (the README's test command).
 set -euo pipefail
 cd "$(dirname "$0")/.."
+gcc -shared -fPIC -o stubs/ptyshim/ptyshim.so stubs/ptyshim/ptyshim.c -ldl
 dotnet build Platform.sln
-dotnet test Platform.sln --no-build
+LD_PRELOAD="$PWD/stubs/ptyshim/ptyshim.so" dotnet test Platform.sln --no-build

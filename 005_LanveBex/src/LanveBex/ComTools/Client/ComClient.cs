@@ -138,8 +138,8 @@ namespace LanveBex.ComTools.Client
             serialPort.Parity = parity;
             serialPort.StopBits = stopBits;
             // A threshold of 1 raises DataReceived for every byte, although the handler is empty
-            // and reading is done by polling.
-            serialPort.ReceivedBytesThreshold = 1;
+            // and reading is done by polling. Mono has no setter for it off Windows.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) serialPort.ReceivedBytesThreshold = 1;
             serialPort.WriteTimeout = 1500;
             serialPort.ReadTimeout = 1500;
 

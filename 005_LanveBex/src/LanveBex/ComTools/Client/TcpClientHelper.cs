@@ -302,17 +302,15 @@ namespace LanveBex.ComTools.Client
                 if (strCaches.Length - i < iLen + 6)
                 {
                     // 截取1段字符串
-                    string strSends1 = getSplitStrByIndex(strCaches, i, strCaches.Length - i - 1);
+                    string strSends1 = getSplitStrByIndex(strCaches, i, strCaches.Length - 1);
                     return strSends1;
                 }
 
                 string strSends = getSplitStrByIndex(strCaches, i, i + iLen + 6 - 1);
                 SendMsgReviced(strSends);
-                // Jumps past the frame; the loop's own i++ then adds one more, which the later i--
-                // undoes when the loop exits.
-                i += iLen + 6;
+                // Moves to the frame's last byte, so the loop's own i++ lands on the next frame.
+                i += iLen + 6 - 1;
             }
-            i--;
             if (i < strCaches.Length)
             {
                 // 截取1段字符串

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Common;
 
 namespace LanveBex.ComTools.Client
 {
@@ -116,7 +117,7 @@ namespace LanveBex.ComTools.Client
         {
             try
             {
-                udpClient = new UdpClient(iPort);
+                udpClient = new UdpClient(new IPEndPoint(IPAddress.Parse(strIP), iPort));
 
                 var groupEP = new IPEndPoint(IPAddress.Any, 0);
                 IsOpened = true;
@@ -126,8 +127,8 @@ namespace LanveBex.ComTools.Client
                 var SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
                 // Without this control code, an ICMP "port unreachable" from an earlier send would
                 // make the next Receive throw a SocketException on Windows, which would end the
-                // receive loop below.
-                udpClient.Client.IOControl((int)SIO_UDP_CONNRESET, new[] { Convert.ToByte(false) }, null);
+                // receive loop below. The code is Windows-only; other systems reject it.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) udpClient.Client.IOControl((int)SIO_UDP_CONNRESET, new[] { Convert.ToByte(false) }, null);
 
                 Task.Factory.StartNew(() =>
                 {
@@ -172,10 +173,8 @@ namespace LanveBex.ComTools.Client
 
         public bool StartServer(int iPort)
         {
-            // strIP is never used, so the socket always listens on every local address, and this
-            // overload returns true even when the start failed.
-            StartServer("0.0.0.0", iPort);
-            return true;
+            // Listens on every local address.
+            return StartServer("0.0.0.0", iPort);
         }
 
         /// <summary>
@@ -183,10 +182,10 @@ namespace LanveBex.ComTools.Client
         /// </summary>
         public void StopServer()
         {
-            // This stops only the timer task. The receive task keeps blocking on the socket, which
-            // stays open.
+            // Closing the socket ends the receive task and frees the port.
             blIsTaskRunning = false;
             IsOpened = false;
+            udpClient?.Close();
         }
 
 
