@@ -131,7 +131,7 @@ namespace LanveBex.Platform.AutoUpdate
 
                 //创建目录
                 string strTempDir = Environment.CurrentDirectory + "\\" + "TempFiles";
-                string strTempRoot = Path.GetFullPath(strTempDir).TrimEnd('\\') + "\\";
+                string strTempRoot = Path.GetFullPath(strTempDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 string strTargetFile = Path.GetFullPath(Path.Combine(strTempRoot, p.Replace('/', '\\')));
                 if (!strTargetFile.StartsWith(strTempRoot, StringComparison.OrdinalIgnoreCase))
                 {
@@ -182,9 +182,9 @@ namespace LanveBex.Platform.AutoUpdate
 
         private void CopyFiles()
         {
-            var process = System.Diagnostics.Process.Start(Environment.CurrentDirectory + @"\\LanveBex.Platform.AutoUpdateEx.exe ", txtLastVer.Text);
+            var process = System.Diagnostics.Process.Start(Path.Combine(Environment.CurrentDirectory, "LanveBex.Platform.AutoUpdateEx.exe"), txtLastVer.Text);
 
-            SetForegroundWindow(process.MainWindowHandle);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetForegroundWindow(process.MainWindowHandle);
 
             this.blIsRunning = false;
             //启动完成退出应用程序

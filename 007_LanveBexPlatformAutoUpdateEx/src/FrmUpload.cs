@@ -239,7 +239,7 @@ namespace LanveBex.Platform.AutoUpdateEx
         {
             // 创建启动信息，用于启动外部程序  
             System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo();
-            start.FileName = Environment.CurrentDirectory + "\\\\" + ProgramName;//目标应用程序  
+            start.FileName = Path.Combine(Environment.CurrentDirectory, ProgramName);//目标应用程序  
             start.WindowStyle = System.Diagnostics.ProcessWindowStyle.Minimized;              // 以最小化窗口启动  
             System.Diagnostics.Process.Start(start);
 

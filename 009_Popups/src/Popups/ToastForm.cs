@@ -173,8 +173,9 @@ namespace Popups {
         }
         private bool CheckAeroEnabled()
         {
-            // dwmapi.dll exists only from NT 6, so older systems skip the call and report false.
-            if (System.Environment.OSVersion.Version.Major >= 6)
+            // dwmapi.dll exists only on Windows NT 6 and later, so other systems skip the call and
+            // report false.
+            if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT && System.Environment.OSVersion.Version.Major >= 6)
             {
                 int enabled = 0; DwmIsCompositionEnabled(ref enabled);
                 return (enabled == 1) ? true : false;
