@@ -77,9 +77,7 @@ namespace Tests
         /// <summary>An install folder at a lower-case path, as the updater needs: the stand-in app's output.</summary>
         static string Install()
         {
-            string bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
-            string config = Path.GetFileName(Path.GetDirectoryName(bin));
-            string app = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "stubs", "CashierApp", "bin", config, "net48"));
+            string app = Wait.Output("stubs/CashierApp", "net48");
             string dir = Path.Combine("/tmp", "install" + Guid.NewGuid().ToString("N"));
             foreach (string file in Directory.GetFiles(app, "*", SearchOption.AllDirectories))
             {

@@ -24,6 +24,14 @@ namespace Tests
             return true;
         }
 
+        /// <summary>A build output of another project: its bin/&lt;configuration&gt;/&lt;framework&gt; folder.</summary>
+        public static string Output(string project, string framework)
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+            string config = System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(bin));
+            return System.IO.Path.GetFullPath(System.IO.Path.Combine(bin, "..", "..", "..", "..", project, "bin", config, framework));
+        }
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

@@ -18,7 +18,7 @@ namespace RalviRel.Platform.Server.Common
                 {
                     // Always reads the Config folder under the application base directory, created
                     // on first access and reused after that.
-                    dbh = new DBHelper(AppDomain.CurrentDomain.BaseDirectory + "Config", "A0Platform_DB.XMl");
+                    dbh = new DBHelper(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config"), "A0Platform_DB.XMl");
                 }
                 return dbh;
             }
@@ -26,7 +26,7 @@ namespace RalviRel.Platform.Server.Common
 
 
         /// <summary>
-        /// Not set by SaveData; read DBH.ErrorMsg for failure details.
+        /// The message SaveData leaves, from DBH.ErrorMsg.
         /// </summary>
         public string ErrMsg;
         /// <summary>
@@ -35,7 +35,9 @@ namespace RalviRel.Platform.Server.Common
         /// <param name="dsSave"></param>
         public bool SaveData(DataSet dsSave)
         {
-            return DBH.SaveData(dsSave);
+            bool success = DBH.SaveData(dsSave);
+            ErrMsg = DBH.ErrorMsg;
+            return success;
         }
 
         /// <summary>

@@ -59,9 +59,8 @@ namespace RalviRel.Platform.Server.Common
 
 
         /// <summary>
-        /// Created once, on first use, from the config file; CloseConn disposes it without clearing
-        /// the field, so after a commit or rollback this property hands back the disposed
-        /// connection.
+        /// Created on first use from the config file; CloseConn disposes and clears it, so the next
+        /// transaction gets a new connection.
         /// </summary>
         SqlConnection SqlConn
         {
@@ -167,6 +166,8 @@ namespace RalviRel.Platform.Server.Common
                 // DataTable name must match a database table, optionally schema-qualified as
                 // "dbo.T".
                 DataTable tableInfo = GetTableInfo(tableName);
+                // A failed P0TableInfoGet gives no table info, and the table is skipped.
+                if (tableInfo == null || dt.GetChanges() == null) continue;
                 // Only the first column flagged IsPK is used as the key, so composite keys are
                 // matched on one column alone.
                 DataRow[] pkRow = tableInfo.Select("IsPK=1");
@@ -174,9 +175,6 @@ namespace RalviRel.Platform.Server.Common
                 string pk = pkRow[0]["ColName"].ToString();
                 string quotedTable = QuoteTableName(tableName);
                 string quotedPk = QuoteName(pk);
-                // GetTableInfo can return null, but Select above would already have thrown by
-                // then, so this null test never takes effect.
-                if (tableInfo == null || dt.GetChanges() == null) continue;
                 foreach (DataRow dr in dt.GetChanges().Rows)
                 {
                     if (dr.RowState == DataRowState.Added)
@@ -273,9 +271,10 @@ namespace RalviRel.Platform.Server.Common
         public void Commit()
         {
 
-            // Throws if BeginTran was never called; sqlTran is not cleared afterwards, so a later
-            // BeginTran returns the finished transaction.
+            // Throws if BeginTran was never called; the finished transaction is cleared, so a later
+            // BeginTran starts a new one.
             sqlTran.Commit();
+            sqlTran = null;
             CloseConn();
         }
 
@@ -288,12 +287,15 @@ namespace RalviRel.Platform.Server.Common
                     // Errors from rollback or close are swallowed so that callers in catch blocks
                     // do not get a second exception.
                     sqlTran.Rollback();
-                    this.CloseConn();
                 }
             }
             catch (Exception)
             {
             }
+            // Cleared even when the transaction was already ended (SqlHelper rolls back a failed
+            // batch itself), so the next BeginTran starts anew.
+            sqlTran = null;
+            this.CloseConn();
 
         }
 
@@ -305,6 +307,7 @@ namespace RalviRel.Platform.Server.Common
                 {
                     sqlConn.Close();
                     sqlConn.Dispose();
+                    sqlConn = null;
                 }
             }
             catch (Exception)
