@@ -10,11 +10,15 @@ using System.Threading;
 using LanveBex.ComTools.Client;
 using Hex = LanveBex.ComTools.Client.Common;
 using Xunit;
+using static Tests.CommonConversionTests;
 
 namespace Tests
 {
     public class CommonConversionTests
     {
+        /// <summary>A Modbus RTU frame: the bytes and their CRC16.</summary>
+        public static string Frame(string hex) => hex + " " + Hex.GetCRC(Hex.HexStr2Bytes(hex));
+
         [Fact]
         public void ModbusCrcIsComputedAndChecked()
         {
@@ -66,8 +70,6 @@ namespace Tests
     {
         readonly PtyPair pty = new PtyPair();
         public void Dispose() { pty.Dispose(); }
-
-        static string Frame(string hex) => hex + " " + Hex.GetCRC(Hex.HexStr2Bytes(hex));
 
         [Fact]
         public void SerialPacketsByCrcCharAndCallBack()
@@ -152,8 +154,6 @@ namespace Tests
 
     public class TcpHelperTests
     {
-        static string Frame(string hex) => hex + " " + Hex.GetCRC(Hex.HexStr2Bytes(hex));
-
         [Fact]
         public void ServerAndClientTalkOnLoopback()
         {
@@ -241,8 +241,6 @@ namespace Tests
 
     public class UdpHelperTests
     {
-        static string Frame(string hex) => hex + " " + Hex.GetCRC(Hex.HexStr2Bytes(hex));
-
         [Fact]
         public void UdpPacketsBySenderAndStopFreesThePort()
         {

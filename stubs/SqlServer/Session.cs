@@ -137,8 +137,7 @@ class Session
         }
         catch (SqliteException ex)
         {
-            w.ErrorToken(50000, ex.Message);
-            w.DoneToken(TdsWriter.Done, TdsWriter.DoneError, 0, 0);
+            w.Failure(ex.Message, TdsWriter.Done);
         }
     }
 
@@ -174,8 +173,7 @@ class Session
         }
         catch (SqliteException ex)
         {
-            w.ErrorToken(50000, ex.Message);
-            w.DoneToken(TdsWriter.DoneProc, TdsWriter.DoneError, 0, 0);
+            w.Failure(ex.Message, TdsWriter.DoneProc);
         }
     }
 
@@ -207,8 +205,7 @@ class Session
         }
         catch (SqliteException ex)
         {
-            w.ErrorToken(50000, ex.Message);
-            w.DoneToken(TdsWriter.Done, TdsWriter.DoneError, 0, 0);
+            w.Failure(ex.Message, TdsWriter.Done);
         }
     }
 

@@ -72,12 +72,14 @@ class TdsWriter
         BVarchar(newValue); BVarchar(oldValue);
     }
 
-    public void ErrorToken(int number, string message)
+    /// <summary>An ERROR token (class 16, so SqlClient raises SqlException) and a DONE with DONE_ERROR.</summary>
+    public void Failure(string message, byte doneToken)
     {
         var t = new TdsWriter();
-        t.Int(number); t.Byte(1); t.Byte(16); t.UsVarchar(message); t.BVarchar("SQLITE"); t.BVarchar(""); t.Int(1);
+        t.Int(50000); t.Byte(1); t.Byte(16); t.UsVarchar(message); t.BVarchar("SQLITE"); t.BVarchar(""); t.Int(1);
         byte[] body = t.ms.ToArray();
         Byte(Error); UShort(body.Length); Bytes(body);
+        DoneToken(doneToken, DoneError, 0, 0);
     }
 
     public void Send(Stream stream, byte type = 0x04)
