@@ -12,14 +12,12 @@ class Session
     const byte SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, TransactionManager = 0x0E, Login7 = 0x10, PreLogin = 0x12;
     static long lastTransaction;
 
-    readonly Socket socket;
     readonly NetworkStream stream;
     readonly SqliteConnection db = new(Program.ConnectionString);
     long transaction;
 
     public Session(Socket socket)
     {
-        this.socket = socket;
         stream = new NetworkStream(socket, true);
     }
 
@@ -88,7 +86,6 @@ class Session
     static void PreLoginResponse(TdsWriter w)
     {
         // VERSION, ENCRYPTION (not supported), INSTOPT (instance matches), MARS (off), terminator
-        byte[] options = { 0x00, 0x01, 0x04 };
         int offset = 5 * 4 + 1;
         foreach (var (token, length) in new (byte, int)[] { (0x00, 6), (0x01, 1), (0x02, 1), (0x04, 1) })
         {
