@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using RalviRel.Platform.Common;
 using RalviRel.Platform.IC.Common;
@@ -16,6 +17,8 @@ namespace Tests
         {
             Assert.Equal(new List<string> { "XINGA", "HANGA", "HENGA" }, PinYinHelper.GetPinYinFullCode("行a"));
             Assert.Equal(new List<string> { "ZXA", "ZHA" }, PinYinHelper.GetPinYinFirstCode("中行a"));
+            Assert.Equal(new List<string> { "ZHANGCHENG", "CHANGCHENG" }, PinYinHelper.GetPinYinFullCode("长城"));
+            Assert.Equal(new List<string> { "ZHONGQING", "CHONGQING" }, PinYinHelper.GetPinYinFullCode("重庆"));
         }
 
         [Fact]
@@ -44,10 +47,15 @@ namespace Tests
         }
 
         [Fact]
-        public void ReadConfigOfAMissingFileThrowsWithItsName()
+        public void AMissingConfigFileGivesAnEmptyValueAndDBHelperRefuses()
         {
-            var ex = Assert.Throws<Exception>(() => A0Function.ReadConfig("Missing.xml"));
-            Assert.Contains("Missing.xml", ex.Message);
+            FieldInfo fileName = typeof(SFunction).GetField("_StrConfigFileName", BindingFlags.NonPublic | BindingFlags.Static);
+            fileName.SetValue(null, "Missing.xml");
+            try { Assert.Equal("", SFunction.GetConfigValue("DBName")); }
+            finally { fileName.SetValue(null, "A0Platform_DB.XMl"); }
+
+            var db = new DBHelper(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            Assert.StartsWith("读取数据库配置文件失败：", Assert.Throws<Exception>(() => db.ExecteSelect("SELECT 1")).Message);
         }
 
         [Fact]

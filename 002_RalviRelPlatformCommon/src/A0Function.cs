@@ -70,19 +70,17 @@ namespace RalviRel.Platform.Common
             return ReadConfig(fileName, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config"));
         }
 
+        /// <summary>
+        /// 读取配置文件；文件夹或文件不存在时返回没有表的 DataSet
+        /// </summary>
         public static DataSet ReadConfig(string fileName, string cfgPath)
         {
-            if (!Directory.Exists(cfgPath))
-            {
-                throw new Exception(cfgPath + "文件夹不存在");
-            }
-            string strFile = Path.Combine(cfgPath, fileName);
-            if (!File.Exists(strFile))
-            {
-                throw new Exception("未找到配置文件" + strFile);
-            }
             DataSet dsContent = new DataSet();
-            dsContent.ReadXml(strFile);
+            string strFile = Path.Combine(cfgPath, fileName);
+            if (File.Exists(strFile))
+            {
+                dsContent.ReadXml(strFile);
+            }
             return dsContent;
         }
         #endregion
