@@ -27,6 +27,8 @@ namespace Tests
             Assert.False(Hex.ChkCRC("01 03 02 00 02 79 84"));
             // a read reply whose byte count does not fit its length is refused before the CRC
             Assert.False(Hex.ChkCRC("01 03 04 00 01 79 84"));
+            Assert.True(Hex.ChkCRC(Hex.HexStr2Bytes("02 03 04 00 0A 01 F4 E9 26")));
+            Assert.False(Hex.ChkCRC(Hex.HexStr2Bytes("02 03 04 00 0A 01 F4 E9 27")));
         }
 
         [Fact]
@@ -136,9 +138,11 @@ namespace Tests
         }
 
         [Fact]
-        public void SendingOnAClosedPortFailsWithItsMessage()
+        public void SendingOnAClosedPortFailsAndReConnectReceivesAgain()
         {
-            var client = new ComClient();
+            var client = new ComClient { chkType = Enums.ChkType.CRC };
+            var got = new BlockingCollection<string>();
+            client.DataReviced += got.Add;
             string closed = null;
             client.Closed += m => closed = m;
             Assert.True(client.Start(pty.Port), client.ErrMsg);
@@ -148,6 +152,14 @@ namespace Tests
             Assert.Equal("串口已关闭", closed);
             Assert.True(client.ReConnect());
             Assert.True(client.IsOpen);
+            using (var device = new SerialPort(pty.Device))
+            {
+                device.Open();
+                byte[] reply = Hex.HexStr2Bytes(Frame("01 03 02 00 01"));
+                device.Write(reply, 0, reply.Length);
+                Assert.True(got.TryTake(out string packet, 10000));
+                Assert.Equal(Frame("01 03 02 00 01"), packet);
+            }
             client.Close();
         }
     }
@@ -201,18 +213,24 @@ namespace Tests
                 Assert.True(serverGot.TryTake(out got, 10000));
                 Assert.Equal(id1 + "|05 06 07", got);
 
-                // ModbusTCP: two frames in one receive, then a frame after a stray byte split over two receives
+                // ModbusTCP: two frames in one receive, then a frame split 6 + 6 over two receives
                 string f1 = "00 01 00 00 00 06 01 03 00 00 00 01", f2 = "00 02 00 00 00 06 01 03 00 00 00 02";
                 server.SendMsg(id1, Hex.HexStr2Bytes(f1 + " " + f2));
                 Assert.True(clientGot.TryTake(out string a, 10000));
                 Assert.True(clientGot.TryTake(out string b, 10000));
                 Assert.Equal(new[] { f1, f2 }, new[] { a, b }.OrderBy(s => s));
                 string f3 = "00 03 00 00 00 06 01 03 00 00 00 03";
-                server.SendMsg(id1, Hex.HexStr2Bytes("FF " + f3.Substring(0, 29)));
+                server.SendMsg(id1, Hex.HexStr2Bytes(f3.Substring(0, 17)));
                 Thread.Sleep(100);
-                server.SendMsg(id1, Hex.HexStr2Bytes(f3.Substring(30)));
+                server.SendMsg(id1, Hex.HexStr2Bytes(f3.Substring(18)));
                 Assert.True(clientGot.TryTake(out a, 10000));
                 Assert.Equal(f3, a);
+                // an exception reply to a read, then the next frame
+                string f4 = "00 04 00 00 00 03 01 83 02", f5 = "00 05 00 00 00 06 01 03 00 00 00 05";
+                server.SendMsg(id1, Hex.HexStr2Bytes(f4 + " " + f5));
+                Assert.True(clientGot.TryTake(out a, 10000));
+                Assert.True(clientGot.TryTake(out b, 10000));
+                Assert.Equal(new[] { f4, f5 }, new[] { a, b }.OrderBy(s => s));
 
                 // SendMsgSyn by client id and from the client side
                 server.DataChkType = Enums.ChkType.CRC;

@@ -189,6 +189,9 @@ namespace LanveBex.ComTools.Client
                 return true;
             }
 
+            // Close stopped the polling loops; they resume as in Start.
+            TaskPlan();
+
             try
             {
                 serialPort.Open();

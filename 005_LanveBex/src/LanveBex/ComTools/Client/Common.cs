@@ -289,7 +289,7 @@ namespace LanveBex.ComTools.Client
         /// <returns></returns>
         public static bool ChkCRC(byte[] bytes)
         {
-            string strHex = Common.Bytes2HexStr(bytes);
+            string strHex = Common.Bytes2HexStr(bytes).Trim();
             return ChkCRC(strHex);
         }
 

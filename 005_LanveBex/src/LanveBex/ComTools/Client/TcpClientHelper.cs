@@ -66,9 +66,9 @@ namespace LanveBex.ComTools.Client
         public string LastErrorMsg = "";
         /// <summary>
         /// Matched with a substring test, so a function code must be two hex digits and appear in
-        /// this comma list; "85" to "90" are the exception replies to the normal codes.
+        /// this comma list; "81" to "90" are the exception replies to the normal codes.
         /// </summary>
-        string strFunctionCodes = "01,02,03,04,05,06,0F,10,85,86,8F,90";
+        string strFunctionCodes = "01,02,03,04,05,06,0F,10,81,82,83,84,85,86,8F,90";
         #endregion 内部属性
 
         #endregion 属性
@@ -248,6 +248,7 @@ namespace LanveBex.ComTools.Client
             else if (DataChkType == Enums.ChkType.ModbusTCP)
             {
                 tcpClientModel.DataBufferCache += " " + strMsgHex;
+                tcpClientModel.DataBufferCache = tcpClientModel.DataBufferCache.Trim().Replace("  ", " ");
                 // Whatever DealModbusTcp cannot yet frame is returned and becomes the new cache.
                 tcpClientModel.DataBufferCache = DealModbusTcp(tcpClientModel.DataBufferCache);
             }
