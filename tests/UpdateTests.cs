@@ -127,10 +127,10 @@ namespace Tests
                 // the dialog downloads NewFiles into TempFiles, starts the updater and exits
                 Assert.True(app.WaitForExit(30000), "the app did not exit after starting the updater");
                 Assert.True(Wait.Until(() => CurrentVersion(dir) == "2.0.0.0", 40000), "CurrentVersion not written");
+                Assert.True(Wait.Until(() => Running(dir, "Supercaja.exe").Length == 1, 20000), "the app was not started again");
                 Assert.Equal("new dll", File.ReadAllText(Path.Combine(dir, "a.dll")));
                 Assert.Equal("<c/>", File.ReadAllText(Path.Combine(dir, "sub", "c.xml")));
                 Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(dir, "TempFiles", "NewFiles")));
-                Assert.True(Wait.Until(() => Running(dir, "Supercaja.exe").Length == 1, 20000), "the app was not started again");
             }
             finally
             {
@@ -148,10 +148,15 @@ namespace Tests
             {
                 string ok = null;
                 Assert.True(Wait.Until(() => (ok = Xdotool("search --name ^OK$").Trim()) != "", 20000), "no message box");
-                Xdotool("mousemove --window " + ok.Split('\n')[0] + " 5 5 click 1");
-                Assert.True(updater.WaitForExit(10000), "the updater did not close");
+                // a click that comes before the box takes input is lost, so it is repeated
+                Assert.True(Wait.Until(() =>
+                {
+                    Xdotool("mousemove --window " + ok.Split('\n')[0] + " 5 5 click 1");
+                    return updater.WaitForExit(1000);
+                }, 10000), "the updater did not close");
                 Assert.True(Directory.Exists(Path.Combine(dir, "TempFiles", "NewFiles")));
                 Assert.Equal("1.0.0.0", CurrentVersion(dir));
+                Assert.Equal("Supercaja.exe", AUXFunction.ReadConfig("Supercaja.xml").Tables[0].Rows[0]["ProgramName"]);
             }
             finally
             {
@@ -166,8 +171,9 @@ namespace Tests
         }
 
         [Fact]
-        public void ToastFadesInClosesAfterShortAndWhenItsWindowMoves()
+        public void ToastFadesInClosesAfterShortWaitsWhileHoveredAndClosesWhenItsWindowMoves()
         {
+            Xdotool("mousemove 1000 700");
             var host = new Form { ClientSize = new Size(800, 500), StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) };
             host.Show();
             try
@@ -178,6 +184,17 @@ namespace Tests
                 Pump(1000);
                 Assert.True(toast.Visible);
                 Assert.Equal(1.0, toast.Opacity);
+                Pump(2500);
+                Assert.True(toast.IsDisposed);
+
+                // hovering stops the countdown; leaving starts it again
+                Toast.show(host, "hover", ToastType.INFO, ToastDuration.SHORT);
+                toast = Application.OpenForms.OfType<ToastForm>().Single();
+                Pump(300);
+                Xdotool("mousemove " + (toast.Left + 150) + " " + (toast.Top + 20));
+                Pump(3000);
+                Assert.True(toast.Visible);
+                Xdotool("mousemove 1000 700");
                 Pump(2500);
                 Assert.True(toast.IsDisposed);
 

@@ -201,7 +201,7 @@ namespace LanveBex.Platform.AutoUpdate
             List<string> lstFiles = new List<string>();
             if (strListFiles == null)
             {
-                this.BeginInvoke(new MethodInvoker(() => {
+                this.Invoke(new MethodInvoker(() => {
                     AUUIFunction.ShowMsg($"获取更新文件列表失败，错误信息:\nError al leer el archivo de configuración. Por favor, verifique.\n" + helper.ErrMsg);
 
                 }));

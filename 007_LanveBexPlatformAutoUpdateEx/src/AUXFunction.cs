@@ -102,8 +102,8 @@ namespace LanveBex.Platform.AutoUpdateEx
             get
             {
                 string dllStr = Assembly.GetExecutingAssembly().Location;
-                string dllName = Assembly.GetExecutingAssembly().GetName().Name + ".dll";
-                return dllStr.ToLower().Replace(dllName.ToLower(), "");
+                string dllName = Path.GetFileName(dllStr);
+                return dllStr.Replace(dllName, "");
             }
         }
 

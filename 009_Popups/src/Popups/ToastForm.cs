@@ -260,6 +260,7 @@ namespace Popups {
             this.t_title.Text = "Title";
             this.t_title.TextAlign = ContentAlignment.MiddleLeft;
             this.t_title.MouseHover += this.t_title_MouseHover;
+            this.t_title.MouseLeave += this.t_title_MouseLeave;
             this.timer1.Tick += this.timer1_Tick;
             this.timer2.Tick += this.timer2_Tick;
             this.panel2.Controls.Add(this.t_title);
@@ -270,6 +271,7 @@ namespace Popups {
             this.panel2.Size = new Size(310, 0x2d);
             this.panel2.TabIndex = 5;
             this.panel2.MouseHover += this.t_title_MouseHover;
+            this.panel2.MouseLeave += this.t_title_MouseLeave;
             base.AutoScaleDimensions = new SizeF(6f, 12f);
             base.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = Color.Gainsboro;
