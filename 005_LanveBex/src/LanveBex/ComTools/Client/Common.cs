@@ -327,8 +327,7 @@ namespace LanveBex.ComTools.Client
                 }
             }
 
-            // The last six characters are "LL HH", the final two bytes; the rest, minus its
-            // trailing space, is hashed.
+            // The last six characters hold the two CRC bytes and one space; the rest is hashed.
             string oldCRC = strHex.Substring(strHex.Length - 6, 6).Replace(" ", "");
             string chkStr = strHex.Substring(0, strHex.Length - 6);
 
