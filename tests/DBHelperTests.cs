@@ -2,9 +2,11 @@ using System;
 using System.Collections;
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using RalviRel.Platform.Server.Common;
 using Xunit;
 
@@ -96,7 +98,14 @@ namespace Tests
             dbh.ExecteUDI("insert into Goods(Name, Qty) values(N'keep', 1), (N'drop', 2)");
             DataTable goods = dbh.ExecteSelect("select * from Goods where Name in ('keep', 'drop')").Tables[0];
             goods.TableName = "Goods";
-            goods.Rows.Cast<DataRow>().Single(r => (string)r["Name"] == "keep")["Qty"] = 9;
+            // typed as SQL Server's datetime (the stand-in gives text)
+            goods.Columns.Remove("At");
+            goods.Columns.Add("At", typeof(DateTime));
+            DataRow keep = goods.Rows.Cast<DataRow>().Single(r => (string)r["Name"] == "keep");
+            keep["Qty"] = 9;
+            // a changed key still updates the row it was read from; a date is written in the fixed format
+            keep["Id"] = 12345;
+            keep["At"] = new DateTime(2024, 5, 6, 7, 8, 9);
             goods.Rows.Cast<DataRow>().Single(r => (string)r["Name"] == "drop").Delete();
             DataRow added = goods.NewRow();
             added["Id"] = 999;
@@ -105,12 +114,17 @@ namespace Tests
             goods.Rows.Add(added);
 
             var a0 = new A0DBase();
-            Assert.True(a0.SaveData(goods), a0.ErrMsg);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.True(a0.SaveData(goods), a0.ErrMsg); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
             DataRow row = dbh.ExecteSelect("select * from Goods where Name='new'").Tables[0].Rows[0];
             Assert.NotEqual(999L, row["Id"]);
             Assert.Equal(7L, row["Qty"]);
             Assert.Equal("2024-05-06 07:08:09", row["At"]);
-            Assert.Equal(9L, dbh.ExecteSelect("select Qty from Goods where Name='keep'").Tables[0].Rows[0][0]);
+            DataRow kept = dbh.ExecteSelect("select Qty, At from Goods where Name='keep'").Tables[0].Rows[0];
+            Assert.Equal(9L, kept["Qty"]);
+            Assert.Equal("2024-05-06 07:08:09", kept["At"]);
             Assert.Equal(0, Count("drop"));
 
             var unchanged = new DataSet();

@@ -3,6 +3,7 @@ using System.Collections;
 using RalviRel.Platform.Common;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Collections.Generic;
 using Common;
 
@@ -212,14 +213,14 @@ namespace RalviRel.Platform.Server.Common
                         foreach (DataColumn col in dt.Columns)
                         {
                             // The key is excluded from SET, so a changed key value is never
-                            // written; the WHERE uses the current key value.
+                            // written; the WHERE uses the original key value.
                             if (col.ColumnName == pk || tableInfo.Select(ColNameFilter(col.ColumnName)).Length == 0) continue;
                             DataRow drCol = tableInfo.Select(ColNameFilter(col.ColumnName))[0];
                             string cValue = GetColumnValue(tableInfo, dr, col.ColumnName);
                             if (drCol["Colstat"].ToInt() == 0 && cValue != null)
-                                sql += QuoteName(col.ColumnName) + "='" + dr[col.ColumnName].ToString().Replace("'", "''") + "',";
+                                sql += QuoteName(col.ColumnName) + "=" + cValue;
                         }
-                        sql = sql.Substring(0, sql.Length - 1) + " Where " + quotedPk + "='" + dr[pk].ToString().Replace("'", "''") + "'";
+                        sql = sql.Substring(0, sql.Length - 1) + " Where " + quotedPk + "='" + dr[pk, DataRowVersion.Original].ToString().Replace("'", "''") + "'";
                         sqlList.Add(sql);
                     }
                     if (dr.RowState == DataRowState.Deleted)
@@ -350,7 +351,7 @@ namespace RalviRel.Platform.Server.Common
                     // depend on client locale.
                     return "N'" + dr[columnName].ToDateTime().ToString("yyyy-MM-dd HH:mm:ss") + "',";
                 }
-                return "N'" + dr[columnName].ToString().Replace("'", "''") + "',";
+                return "N'" + Convert.ToString(dr[columnName], CultureInfo.InvariantCulture).Replace("'", "''") + "',";
             }
         }
         /// <summary>

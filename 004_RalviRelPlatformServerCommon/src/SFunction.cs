@@ -19,7 +19,8 @@ namespace RalviRel.Platform.Server.Common
             // Any missing file, table or row returns "" after logging, so callers cannot tell a
             // missing setting from an empty value.
             if (dsConfig == null || dsConfig.Tables.Count == 0
-                || (!string.IsNullOrEmpty(strTableName) && (!dsConfig.Tables.Contains(strTableName) || dsConfig.Tables[strTableName].Rows.Count == 0)))
+                || (!string.IsNullOrEmpty(strTableName) && (!dsConfig.Tables.Contains(strTableName) || dsConfig.Tables[strTableName].Rows.Count == 0))
+                || (string.IsNullOrEmpty(strTableName) && dsConfig.Tables[0].Rows.Count == 0))
             {
                 A0Function.SaveLog("读取WebSocket配置文件失败:请检查", A0Function.LogType.写入日志文件);
                 return "";
