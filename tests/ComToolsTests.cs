@@ -111,6 +111,11 @@ namespace Tests
                     device.Write(framed, 0, framed.Length);
                     Assert.True(got.TryTake(out packet, 10000));
                     Assert.Equal(Frame("01 06 00 01 00 03"), packet);
+                    // payload bytes equal to the header are kept
+                    framed = Hex.HexStr2Bytes("AA BB " + Frame("AA BB 00 01"));
+                    device.Write(framed, 0, framed.Length);
+                    Assert.True(got.TryTake(out packet, 10000));
+                    Assert.Equal(Frame("AA BB 00 01"), packet);
 
                     client.chkType = Enums.ChkType.Char;
                     client.SpitString = "0D 0A";
@@ -145,7 +150,10 @@ namespace Tests
             client.DataReviced += got.Add;
             string closed = null;
             client.Closed += m => closed = m;
+            // a second Start closes the port of the first
             Assert.True(client.Start(pty.Port), client.ErrMsg);
+            Assert.True(client.Start(pty.Port), client.ErrMsg);
+            Assert.Equal(1, Handles(pty.Port));
             client.Close();
             Assert.False(client.SendMsgSyn("01 02"));
             Assert.Equal("端口未打开", client.ErrMsg);
@@ -161,6 +169,13 @@ namespace Tests
                 Assert.Equal(Frame("01 03 02 00 01"), packet);
             }
             client.Close();
+        }
+
+        /// <summary>How many handles this process holds open on the port.</summary>
+        static int Handles(string port)
+        {
+            var psi = new ProcessStartInfo("find", $"-L /proc/{Process.GetCurrentProcess().Id}/fd -samefile {port}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(psi)) { string s = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return s.Split('\n').Count(l => l != ""); }
         }
     }
 
@@ -247,6 +262,19 @@ namespace Tests
                 Assert.Equal(id1, gone);
                 Assert.True(client.ReConnect());
                 Assert.True(connected.TryTake(out _, 10000));
+
+                // Start again on the same client: each event and each chunk comes once
+                client.StopServer();
+                Assert.True(disconnected.TryTake(out _, 10000));
+                client.DataChkType = Enums.ChkType.Char;
+                client.SpitString = "0D 0A";
+                Assert.True(client.Start("127.0.0.1", port), client.LastErrorMsg);
+                Assert.True(connected.TryTake(out string id2, 10000));
+                while (clientGot.TryTake(out _)) { }
+                server.SendMsg(id2, Hex.HexStr2Bytes("33 0D 0A"));
+                Assert.True(clientGot.TryTake(out a, 10000));
+                Assert.Equal("33 0D 0A", a);
+                Assert.False(clientGot.TryTake(out a, 500));
             }
             finally
             {
@@ -276,6 +304,10 @@ namespace Tests
                 peer.Send(framed, framed.Length, server);
                 Assert.True(got.TryTake(out string packet, 10000));
                 Assert.Equal(ep + "|" + Frame("01 03 02 00 07"), packet);
+                framed = Hex.HexStr2Bytes("AA BB " + Frame("AA BB 00 01"));
+                peer.Send(framed, framed.Length, server);
+                Assert.True(got.TryTake(out packet, 10000));
+                Assert.Equal(ep + "|" + Frame("AA BB 00 01"), packet);
 
                 udp.DataChkType = Enums.ChkType.CallBackChk;
                 udp.CallBackChk += s => s.EndsWith("0D");

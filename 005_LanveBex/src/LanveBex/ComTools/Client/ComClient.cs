@@ -26,6 +26,8 @@ namespace LanveBex.ComTools.Client
         private string strFrameStart = "";
 
         private bool blCrcIncludeFrameStart = false;
+        private int taskGeneration = 0;
+        private readonly object bufferLock = new object();
 
         #endregion 字段
 
@@ -130,8 +132,9 @@ namespace LanveBex.ComTools.Client
         /// <returns></returns>
         public bool Start(string strComName, int iBaudRate = 9600, int iDataBits = 8, Parity parity = Parity.None, StopBits stopBits = StopBits.One)
         {
-            // A new port object is created on every call, so an earlier instance is dropped
-            // without being closed.
+            // A new port object is created on every call; an earlier one is closed first, so its
+            // handle is freed.
+            Close();
             serialPort = new SerialPort(strComName);
             serialPort.BaudRate = iBaudRate;
             serialPort.DataBits = iDataBits;
@@ -288,16 +291,17 @@ namespace LanveBex.ComTools.Client
                 strHexOld = strHexOld + " " + strHex;
                 strHexOld = strHexOld.Trim().Replace("  ", " ");
                 // Removes the frame header before the CRC test unless the header is part of the
-                // CRC; this runs on each token, so a repeated header prefix is also removed.
+                // CRC; the buffer keeps it, so payload bytes equal to the header stay.
+                string strFrame = strHexOld;
                 if (!blCrcIncludeFrameStart && strHexOld.StartsWith(strFrameStart))
                 {
-                    strHexOld = strHexOld.Substring(strFrameStart.Length);
+                    strFrame = strHexOld.Substring(strFrameStart.Length).Trim();
                 }
                 // A frame completes on the first token where the trailing two bytes match the CRC
                 // of everything before them.
-                if (Common.ChkCRC(strHexOld))
+                if (Common.ChkCRC(strFrame))
                 {
-                    SendMsgReviced(strHexOld);
+                    SendMsgReviced(strFrame);
                     strHexOld = "";
                 }
             }
@@ -339,7 +343,8 @@ namespace LanveBex.ComTools.Client
 
         /// <summary>
         /// Starts two loops: one flushes Span packets on a time gap, the other reads bytes. The
-        /// flag stops a second Start from starting them twice.
+        /// flag stops a second Start from starting them twice; loops of an earlier start end once
+        /// a new one begins.
         /// </summary>
         private void TaskPlan()
         {
@@ -349,10 +354,11 @@ namespace LanveBex.ComTools.Client
             }
 
             blIsTaskRunning = true;
+            int generation = ++taskGeneration;
             Task.Factory.StartNew(() => {
                 try
                 {
-                    while (blIsTaskRunning)
+                    while (blIsTaskRunning && generation == taskGeneration)
                     {
                         if (!serialPort.IsOpen)
                         {
@@ -361,14 +367,18 @@ namespace LanveBex.ComTools.Client
                         }
 
                         // The gap is counted from the last read, so in Span mode a packet is sent
-                        // once no bytes have arrived for pkgSpan ms.
-                        double MillisecondsSpan = (DateTime.Now - dteLastTime).TotalMilliseconds;
-                        if (chkType == Enums.ChkType.Span)
+                        // once no bytes have arrived for pkgSpan ms. The lock keeps a read from
+                        // adding bytes between the send and the clear.
+                        lock (bufferLock)
                         {
-                            if (MillisecondsSpan >= pkgSpan && bufferCache.Length > 0)
+                            double MillisecondsSpan = (DateTime.Now - dteLastTime).TotalMilliseconds;
+                            if (chkType == Enums.ChkType.Span)
                             {
-                                SendMsgReviced(bufferCache);
-                                bufferCache = "";
+                                if (MillisecondsSpan >= pkgSpan && bufferCache.Length > 0)
+                                {
+                                    SendMsgReviced(bufferCache);
+                                    bufferCache = "";
+                                }
                             }
                         }
 
@@ -377,8 +387,8 @@ namespace LanveBex.ComTools.Client
                 }
                 catch (Exception e)
                 {
-                    // Any exception ends this loop for good; blIsTaskRunning stays true, so a
-                    // later Start does not start it again.
+                    // Any exception ends this loop; blIsTaskRunning stays true, so only a later
+                    // Start, or ReConnect after Close, starts it again.
                     if (Errored != null)
                         Errored(e.Message);
                 }
@@ -387,7 +397,7 @@ namespace LanveBex.ComTools.Client
             Task.Factory.StartNew(() => {
                 try
                 {
-                    while (blIsTaskRunning)
+                    while (blIsTaskRunning && generation == taskGeneration)
                     {
                         if (!serialPort.IsOpen)
                         {
@@ -414,28 +424,31 @@ namespace LanveBex.ComTools.Client
                                 ShowDebugLog("原始数据" + data);
                             }
 
-                            if (chkType == Enums.ChkType.CRC)
+                            lock (bufferLock)
                             {
-                                DealCRC(bufferCache, data);
+                                if (chkType == Enums.ChkType.CRC)
+                                {
+                                    DealCRC(bufferCache, data);
+                                }
+                                else if (chkType == Enums.ChkType.Char)
+                                {
+                                    bufferCache = bufferCache + " " + data;
+                                    bufferCache = bufferCache.Trim().Replace("  ", " ");
+                                    DealChar();
+                                }
+                                else if (chkType == Enums.ChkType.Span)
+                                {
+                                    bufferCache = bufferCache + " " + data;
+                                    bufferCache = bufferCache.Trim().Replace("  ", " ");
+                                }
+                                else if (chkType == Enums.ChkType.CallBackChk)
+                                {
+                                    DealCallBackChk(bufferCache, data);
+                                }
+                                // Updated after the handlers run, so they measure the gap since the
+                                // previous read.
+                                dteLastTime = DateTime.Now;
                             }
-                            else if (chkType == Enums.ChkType.Char)
-                            {
-                                bufferCache = bufferCache + " " + data;
-                                bufferCache = bufferCache.Trim().Replace("  ", " ");
-                                DealChar();
-                            }
-                            else if (chkType == Enums.ChkType.Span)
-                            {
-                                bufferCache = bufferCache + " " + data;
-                                bufferCache = bufferCache.Trim().Replace("  ", " ");
-                            }
-                            else if (chkType == Enums.ChkType.CallBackChk)
-                            {
-                                DealCallBackChk(bufferCache, data);
-                            }
-                            // Updated after the handlers run, so they measure the gap since the
-                            // previous read.
-                            dteLastTime = DateTime.Now;
                         }
                         catch (Exception e)
                         {

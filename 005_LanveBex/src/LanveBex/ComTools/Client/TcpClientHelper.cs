@@ -165,8 +165,12 @@ namespace LanveBex.ComTools.Client
             {
                 tcpClient.InitSocket(strIp, iPort);
             }
-            // Handlers are added on every Start call, so calling Start twice on one instance
-            // raises each event twice.
+            // Handlers are removed before they are added, so calling Start again on one instance
+            // raises each event once.
+            tcpClient.Connected -= TcpClient_Connected;
+            tcpClient.DisConnected -= TcpClient_DisConnected;
+            tcpClient.MsgReviced -= TcpClient_MsgReviced;
+            tcpClient.Exceptioned -= TcpClient_Exceptioned;
             tcpClient.Connected += TcpClient_Connected;
             tcpClient.DisConnected += TcpClient_DisConnected;
             tcpClient.MsgReviced += TcpClient_MsgReviced;
@@ -190,6 +194,8 @@ namespace LanveBex.ComTools.Client
         {
             if (tcpClient.IsConnected == false)
             {
+                // StopServer ended the Span flush loop; it resumes as in Start.
+                DealSpan();
                 return tcpClient.Start();
             }
 
@@ -210,6 +216,7 @@ namespace LanveBex.ComTools.Client
         /// </summary>
         public void StopServer()
         {
+            blIsTaskRunning = false;
             tcpClient.Stop();
         }
 
@@ -224,38 +231,41 @@ namespace LanveBex.ComTools.Client
             Thread.Sleep(5);
             string strMsgHex = Common.Bytes2HexStr(sk.NewBuffer);
 
-            if (DataChkType == Enums.ChkType.CRC)
+            lock (tcpClientModel)
             {
-                // DealCRC checks the idle gap against LastReviceTime before it is updated at the
-                // end of this method.
-                DealCRC(tcpClientModel.DataBufferCache, strMsgHex);
-            }
-            else if (DataChkType == Enums.ChkType.Char)
-            {
-                tcpClientModel.DataBufferCache += " " + strMsgHex;
-                // The cache is kept as single-space-separated hex pairs, e.g. "01 03 00", which
-                // every splitter below relies on.
-                tcpClientModel.DataBufferCache = tcpClientModel.DataBufferCache.Trim().Replace("  ", " ");
-                DealChar(tcpClientModel);
-            }
-            else if (DataChkType == Enums.ChkType.Span)
-            {
-                // Span mode only accumulates here; the background loop in DealSpan cuts the packet
-                // after pkgSpan ms of silence.
-                tcpClientModel.DataBufferCache += " " + strMsgHex;
-                tcpClientModel.DataBufferCache = tcpClientModel.DataBufferCache.Trim().Replace("  ", " ");
-            }
-            else if (DataChkType == Enums.ChkType.ModbusTCP)
-            {
-                tcpClientModel.DataBufferCache += " " + strMsgHex;
-                tcpClientModel.DataBufferCache = tcpClientModel.DataBufferCache.Trim().Replace("  ", " ");
-                // Whatever DealModbusTcp cannot yet frame is returned and becomes the new cache.
-                tcpClientModel.DataBufferCache = DealModbusTcp(tcpClientModel.DataBufferCache);
-            }
+                if (DataChkType == Enums.ChkType.CRC)
+                {
+                    // DealCRC checks the idle gap against LastReviceTime before it is updated at the
+                    // end of this method.
+                    DealCRC(tcpClientModel.DataBufferCache, strMsgHex);
+                }
+                else if (DataChkType == Enums.ChkType.Char)
+                {
+                    tcpClientModel.DataBufferCache += " " + strMsgHex;
+                    // The cache is kept as single-space-separated hex pairs, e.g. "01 03 00", which
+                    // every splitter below relies on.
+                    tcpClientModel.DataBufferCache = tcpClientModel.DataBufferCache.Trim().Replace("  ", " ");
+                    DealChar(tcpClientModel);
+                }
+                else if (DataChkType == Enums.ChkType.Span)
+                {
+                    // Span mode only accumulates here; the background loop in DealSpan cuts the packet
+                    // after pkgSpan ms of silence.
+                    tcpClientModel.DataBufferCache += " " + strMsgHex;
+                    tcpClientModel.DataBufferCache = tcpClientModel.DataBufferCache.Trim().Replace("  ", " ");
+                }
+                else if (DataChkType == Enums.ChkType.ModbusTCP)
+                {
+                    tcpClientModel.DataBufferCache += " " + strMsgHex;
+                    tcpClientModel.DataBufferCache = tcpClientModel.DataBufferCache.Trim().Replace("  ", " ");
+                    // Whatever DealModbusTcp cannot yet frame is returned and becomes the new cache.
+                    tcpClientModel.DataBufferCache = DealModbusTcp(tcpClientModel.DataBufferCache);
+                }
 
-            // Stamped after processing so the next chunk's gap is measured from the end of this
-            // one.
-            tcpClientModel.LastReviceTime = DateTime.Now;
+                // Stamped after processing so the next chunk's gap is measured from the end of this
+                // one.
+                tcpClientModel.LastReviceTime = DateTime.Now;
+            }
         }
 
         /// <summary>
@@ -515,8 +525,8 @@ namespace LanveBex.ComTools.Client
         /// </summary>
         private void DealSpan()
         {
-            // Guards against starting a second flush loop; the flag is never cleared here, so the
-            // loop runs for the life of the instance.
+            // Guards against starting a second flush loop; StopServer clears the flag, which ends
+            // the loop.
             if (blIsTaskRunning) return;
 
             blIsTaskRunning = true;
@@ -527,16 +537,19 @@ namespace LanveBex.ComTools.Client
                 {
                     while (blIsTaskRunning)
                     {
-                        //超时的把数据显示出来
-                        double iTimeSpan = (DateTime.Now - tcpClientModel.LastReviceTime).TotalMilliseconds;
-
-                        if (DataChkType == Enums.ChkType.Span)
+                        lock (tcpClientModel)
                         {
-                            //超过时间，表示数据已经接收完成，如果报文缓存中还有字符，表示一个数据包，显示出来并且清空
-                            if (iTimeSpan >= pkgSpan && tcpClientModel.DataBufferCache.Length > 0)
+                            //超时的把数据显示出来
+                            double iTimeSpan = (DateTime.Now - tcpClientModel.LastReviceTime).TotalMilliseconds;
+
+                            if (DataChkType == Enums.ChkType.Span)
                             {
-                                SendMsgReviced(tcpClientModel.DataBufferCache);
-                                tcpClientModel.DataBufferCache = "";
+                                //超过时间，表示数据已经接收完成，如果报文缓存中还有字符，表示一个数据包，显示出来并且清空
+                                if (iTimeSpan >= pkgSpan && tcpClientModel.DataBufferCache.Length > 0)
+                                {
+                                    SendMsgReviced(tcpClientModel.DataBufferCache);
+                                    tcpClientModel.DataBufferCache = "";
+                                }
                             }
                         }
 
@@ -558,13 +571,14 @@ namespace LanveBex.ComTools.Client
         /// </summary>
         private void SendMsgReviced(string strHex)
         {
-            // Raised on a worker task so the receive thread is not held by handlers; DataReviced
-            // therefore fires off the UI thread and packet order across tasks is not guaranteed.
+            // The reply is stored here, so a later SendMsgSyn's reset is not overwritten by it.
+            // DataReviced is raised on a worker task so the receive thread is not held by handlers;
+            // it therefore fires off the UI thread and packet order across tasks is not guaranteed.
+            strHex = strHex.Replace("  ", " ").Trim();
+            tcpClientModel.LastReviceMsg = strHex;
             Task.Factory.StartNew(() =>
             {
                 //显示MSG
-                strHex = strHex.Replace("  ", " ").Trim();
-                tcpClientModel.LastReviceMsg = strHex;
                 DataReviced?.Invoke( strHex);
             });
         }

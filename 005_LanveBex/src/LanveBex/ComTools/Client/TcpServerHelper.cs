@@ -77,6 +77,7 @@ namespace LanveBex.ComTools.Client
         /// receive cache.
         /// </summary>
         private ConcurrentBag<TcpClientModel> lstClients = new ConcurrentBag<TcpClientModel>();
+        private readonly object clientsLock = new object();
         private bool blIsTaskRunning = false;
         public string LastErrorMsg = "";
         private TouchSocket.Sockets.TcpService service=new TouchSocket.Sockets.TcpService();
@@ -226,6 +227,7 @@ namespace LanveBex.ComTools.Client
         /// </summary>
         public void StopServer()
         {
+            blIsTaskRunning = false;
             service.Stop();
         }
 
@@ -247,25 +249,28 @@ namespace LanveBex.ComTools.Client
                 
             // Unlike the client helper there is no ModbusTCP branch; every mode other than CRC and
             // Char only accumulates, and only Span mode is ever flushed.
-            if (DataChkType == Enums.ChkType.CRC)
+            lock (client)
             {
-                DealCRC(client.DataBufferCache, strMsgHex, client);
-            }
-            else if (DataChkType == Enums.ChkType.Char)
-            {
-                client.DataBufferCache += " " + strMsgHex;
-                client.DataBufferCache = client.DataBufferCache.Trim().Replace("  ", " ");
-                DealChar(client);
-            }
-            else
-            {
-               
-                client.DataBufferCache += " " + strMsgHex;
-                client.DataBufferCache = client.DataBufferCache.Trim().Replace("  "," ");
-            }
+                if (DataChkType == Enums.ChkType.CRC)
+                {
+                    DealCRC(client.DataBufferCache, strMsgHex, client);
+                }
+                else if (DataChkType == Enums.ChkType.Char)
+                {
+                    client.DataBufferCache += " " + strMsgHex;
+                    client.DataBufferCache = client.DataBufferCache.Trim().Replace("  ", " ");
+                    DealChar(client);
+                }
+                else
+                {
 
-            // Set after DealCRC so its staleness check sees the previous receive time.
-            client.LastReviceTime = DateTime.Now;
+                    client.DataBufferCache += " " + strMsgHex;
+                    client.DataBufferCache = client.DataBufferCache.Trim().Replace("  "," ");
+                }
+
+                // Set after DealCRC so its staleness check sees the previous receive time.
+                client.LastReviceTime = DateTime.Now;
+            }
         }
 
         /// <summary>
@@ -350,8 +355,11 @@ namespace LanveBex.ComTools.Client
                 TcpClientModel client = clients[0];
                 Debug.WriteLine("移除" +client.TcpClientID );
                 // ConcurrentBag cannot remove a given item, so a new bag without this client
-                // replaces the field; a client added by another thread meanwhile can be lost.
-                lstClients = new ConcurrentBag<TcpClientModel>(lstClients.Where(m => m != client));
+                // replaces the field; the lock keeps a client added meanwhile from being lost.
+                lock (clientsLock)
+                {
+                    lstClients = new ConcurrentBag<TcpClientModel>(lstClients.Where(m => m != client));
+                }
             }
         }
 
@@ -361,18 +369,21 @@ namespace LanveBex.ComTools.Client
         /// <param name="client"></param>
         private void AddClient(TouchSocket.Sockets.SocketClient client)
         {
-            // Duplicate Ids are ignored, so Connected and the first receive can both call this.
-            List<TcpClientModel> clients = lstClients.Where(m => m.TcpClientID  == client.Id).ToList();
-            if (clients.Count > 0)
+            lock (clientsLock)
             {
-                return;
-            }
-            lstClients.Add(new TcpClientModel()
-            {
-                TcpClientID = client.Id,
-                Client = client
+                // Duplicate Ids are ignored, so Connected and the first receive can both call this.
+                List<TcpClientModel> clients = lstClients.Where(m => m.TcpClientID  == client.Id).ToList();
+                if (clients.Count > 0)
+                {
+                    return;
+                }
+                lstClients.Add(new TcpClientModel()
+                {
+                    TcpClientID = client.Id,
+                    Client = client
 
-            });
+                });
+            }
 
 
         }
@@ -516,8 +527,8 @@ namespace LanveBex.ComTools.Client
         /// </summary>
         private void TaskPlan()
         {
-            // Only one flush loop per instance; the flag is never cleared, so it outlives
-            // StopServer.
+            // Only one flush loop per instance; StopServer clears the flag, which ends it, and
+            // StartServerNew starts it again.
             if (blIsTaskRunning) return;
 
             blIsTaskRunning = true;
@@ -531,16 +542,19 @@ namespace LanveBex.ComTools.Client
                         //遍历客户端，超时的把数据显示出来
                         foreach (TcpClientModel client in lstClients)
                         {
-                            // Each client is checked against its own last receive time, so one
-                            // busy client does not hold back another's flush.
-                            double iTimeSpan = (DateTime.Now - client.LastReviceTime).TotalMilliseconds;
-                            if (DataChkType == Enums.ChkType.Span)
+                            lock (client)
                             {
-                                //超过时间，表示数据已经接收完成，如果报文缓存中还有字符，表示一个数据包，显示出来并且清空
-                                if (iTimeSpan >= pkgSpan && client.DataBufferCache.Length > 0)
+                                // Each client is checked against its own last receive time, so one
+                                // busy client does not hold back another's flush.
+                                double iTimeSpan = (DateTime.Now - client.LastReviceTime).TotalMilliseconds;
+                                if (DataChkType == Enums.ChkType.Span)
                                 {
-                                    SendMsgReviced(client.DataBufferCache, client);
-                                    client.DataBufferCache = "";
+                                    //超过时间，表示数据已经接收完成，如果报文缓存中还有字符，表示一个数据包，显示出来并且清空
+                                    if (iTimeSpan >= pkgSpan && client.DataBufferCache.Length > 0)
+                                    {
+                                        SendMsgReviced(client.DataBufferCache, client);
+                                        client.DataBufferCache = "";
+                                    }
                                 }
                             }
                         }
@@ -563,13 +577,14 @@ namespace LanveBex.ComTools.Client
         /// </summary>
         private void SendMsgReviced(string strHex,TcpClientModel client)
         {
-            // Raised on a worker task, so DataReviced runs off the UI thread and the order between
-            // packets is not guaranteed.
+            // The reply is stored here, so a later SendMsgSyn's reset is not overwritten by it.
+            // DataReviced is raised on a worker task, so it runs off the UI thread and the order
+            // between packets is not guaranteed.
+            strHex=strHex.Replace("  "," ").Trim();
+            client.LastReviceMsg = strHex;
             Task.Factory.StartNew(() =>
             {
                 //显示MSG
-                strHex=strHex.Replace("  "," ").Trim();
-                client.LastReviceMsg = strHex;
                 DataReviced?.Invoke(client.TcpClientID,strHex);
             });
         }

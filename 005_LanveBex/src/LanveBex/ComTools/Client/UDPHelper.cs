@@ -208,32 +208,35 @@ namespace LanveBex.ComTools.Client
 
 
             var clientInfo = GetTcpClientByID(strEndPort);
-            switch (DataChkType)
+            lock (clientInfo)
             {
-                case Enums.ChkType.CRC:
-                    DealCRC(clientInfo.DataBufferCache, strHex, clientInfo);
+                switch (DataChkType)
+                {
+                    case Enums.ChkType.CRC:
+                        DealCRC(clientInfo.DataBufferCache, strHex, clientInfo);
 
-                    break;
-                case Enums.ChkType.Char:
-                    clientInfo.DataBufferCache = clientInfo.DataBufferCache + " " + strHex;
-                    clientInfo.DataBufferCache = clientInfo.DataBufferCache.Trim().Replace("  ", " ");
-                    DealChar(clientInfo);
-                    break;
-                case Enums.ChkType.CallBackChk:
-                    // The buffer is normalised before splitting. For example, "AA  BB " becomes
-                    // "AA BB", so the callback always sees single-spaced hex bytes.
-                    DealCallBackChk(clientInfo.DataBufferCache.Trim().Replace("  ", " "), strHex, clientInfo);
+                        break;
+                    case Enums.ChkType.Char:
+                        clientInfo.DataBufferCache = clientInfo.DataBufferCache + " " + strHex;
+                        clientInfo.DataBufferCache = clientInfo.DataBufferCache.Trim().Replace("  ", " ");
+                        DealChar(clientInfo);
+                        break;
+                    case Enums.ChkType.CallBackChk:
+                        // The buffer is normalised before splitting. For example, "AA  BB " becomes
+                        // "AA BB", so the callback always sees single-spaced hex bytes.
+                        DealCallBackChk(clientInfo.DataBufferCache.Trim().Replace("  ", " "), strHex, clientInfo);
 
-                    break;
-                default:
-                    clientInfo.DataBufferCache = clientInfo.DataBufferCache + " " + strHex;
-                    clientInfo.DataBufferCache = clientInfo.DataBufferCache.Trim().Replace("  ", " ");
-                    break;
+                        break;
+                    default:
+                        clientInfo.DataBufferCache = clientInfo.DataBufferCache + " " + strHex;
+                        clientInfo.DataBufferCache = clientInfo.DataBufferCache.Trim().Replace("  ", " ");
+                        break;
+                }
+
+                // The time is stamped after the frame is handled, so the PkgSpan gap tests in the Deal
+                // methods and TaskPlan measure quiet time since the previous datagram.
+                clientInfo.LastReviceTime = DateTime.Now;
             }
-
-            // The time is stamped after the frame is handled, so the PkgSpan gap tests in the Deal
-            // methods and TaskPlan measure quiet time since the previous datagram.
-            clientInfo.LastReviceTime = DateTime.Now;
         }
 
 
@@ -295,13 +298,16 @@ namespace LanveBex.ComTools.Client
         /// <param name="strEndPort"></param>
         private void AddClient(string strEndPort)
         {
-            // Checking and then adding are two separate steps, so two threads adding the same
-            // endpoint can both insert; GetTcpClientByID then returns the first match it finds.
-            var clients = lstClients.Where(m => m.EndPort == strEndPort).ToList();
-
-            if (clients.Count == 0)
+            lock (lstClients)
             {
-                lstClients.Add(new UDPClientModel { EndPort = strEndPort });
+                // Checking and then adding are one step under the lock, so two threads adding the
+                // same endpoint insert it once.
+                var clients = lstClients.Where(m => m.EndPort == strEndPort).ToList();
+
+                if (clients.Count == 0)
+                {
+                    lstClients.Add(new UDPClientModel { EndPort = strEndPort });
+                }
             }
         }
 
@@ -403,17 +409,18 @@ namespace LanveBex.ComTools.Client
                 strHexOld = strHexOld + " " + strHexTemp;
                 strHexOld = strHexOld.Trim().Replace("  ", " ");
                 //2 是否去掉开头CRC计算
+                var strFrame = strHexOld;
                 if (!blCrcIncludeFrameStart)
                 {
-                    // The frame header is stripped again on every byte while it is still at the
-                    // front, so the CRC is checked and the frame raised without it.
-                    if (strHexOld.StartsWith(strFrameStart)) strHexOld = strHexOld.Substring(strFrameStart.Length);
+                    // The frame header is left out of the CRC check and the raised frame; the
+                    // buffer keeps it, so payload bytes equal to the header stay.
+                    if (strHexOld.StartsWith(strFrameStart)) strFrame = strHexOld.Substring(strFrameStart.Length).Trim();
                 }
 
-                var blCRC = Common.ChkCRC(strHexOld);
+                var blCRC = Common.ChkCRC(strFrame);
                 if (blCRC)
                 {
-                    SendMsgReviced(strHexOld, client);
+                    SendMsgReviced(strFrame, client);
                     strHexOld = "";
                 }
             }
@@ -479,14 +486,17 @@ namespace LanveBex.ComTools.Client
                         // receive thread during this pass is picked up on the next pass.
                         foreach (var client in lstClients)
                         {
-                            var time = DateTime.Now - client.LastReviceTime;
-                            var dT = time.TotalMilliseconds;
-                            if (DataChkType == Enums.ChkType.Span)
-                                if (dT >= PkgSpan && client.DataBufferCache.Length > 0)
-                                {
-                                    SendMsgReviced(client.DataBufferCache, client);
-                                    client.DataBufferCache = "";
-                                }
+                            lock (client)
+                            {
+                                var time = DateTime.Now - client.LastReviceTime;
+                                var dT = time.TotalMilliseconds;
+                                if (DataChkType == Enums.ChkType.Span)
+                                    if (dT >= PkgSpan && client.DataBufferCache.Length > 0)
+                                    {
+                                        SendMsgReviced(client.DataBufferCache, client);
+                                        client.DataBufferCache = "";
+                                    }
+                            }
                         }
 
                         Thread.Sleep(3);
@@ -505,12 +515,13 @@ namespace LanveBex.ComTools.Client
 
         private void SendMsgReviced(string strHex, UDPClientModel client)
         {
+            // The reply is stored here, so a later SendMsgSyn's reset is not overwritten by it.
             // Each frame is raised on its own task, so event handlers may run at the same time and
             // out of order with respect to the data received.
+            strHex = strHex.Replace("  ", " ").Trim();
+            client.LastReviceMsg = strHex;
             Task.Factory.StartNew(() =>
             {
-                strHex = strHex.Replace("  ", " ").Trim();
-                client.LastReviceMsg = strHex;
                 DataReviced?.Invoke(client.EndPort, strHex);
             });
         }
