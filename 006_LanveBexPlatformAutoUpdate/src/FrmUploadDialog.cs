@@ -126,7 +126,7 @@ namespace LanveBex.Platform.AutoUpdate
                 {
                     MessageBox.Show("更新已停止。\nLa actualización se ha detenido.");
 
-                    break;
+                    return;
                 }
 
                 //创建目录
@@ -222,6 +222,7 @@ namespace LanveBex.Platform.AutoUpdate
 
                         lstFiles.Add(strDirName + "/" + strFileName);
                         blHas = true;
+                        break;
                     }
                 }
                 bool blIsDir =FtpHelper.IsFtpDirectory(FtpServerUrl + "/" + strDirName + "/" + fileName, new System.Net.NetworkCredential(FtpUser, FtpPwd));
