@@ -146,14 +146,7 @@ namespace Tests
             Process updater = Run(dir, "LanveBex.Platform.AutoUpdateEx.exe", "3.0.0.0");
             try
             {
-                string ok = null;
-                Assert.True(Wait.Until(() => (ok = Xdotool("search --name ^OK$").Trim()) != "", 20000), "no message box");
-                // a click that comes before the box takes input is lost, so it is repeated
-                Assert.True(Wait.Until(() =>
-                {
-                    Xdotool("mousemove --window " + ok.Split('\n')[0] + " 5 5 click 1");
-                    return updater.WaitForExit(1000);
-                }, 10000), "the updater did not close");
+                ClickOkUntilExit(updater);
                 Assert.True(Directory.Exists(Path.Combine(dir, "TempFiles", "NewFiles")));
                 Assert.Equal("1.0.0.0", CurrentVersion(dir));
                 Assert.Equal("Supercaja.exe", AUXFunction.ReadConfig("Supercaja.xml").Tables[0].Rows[0]["ProgramName"]);
@@ -162,6 +155,44 @@ namespace Tests
             {
                 if (!updater.HasExited) updater.Kill();
             }
+        }
+
+        [Fact]
+        public void UpdaterKeepsTheOldVersionAndFilesWhenACopyFails()
+        {
+            string dir = Install();
+            // a file stands where the folder sub/deeper goes, so the copy fails in a sub-folder
+            string newFile = Path.Combine(dir, "TempFiles", "NewFiles", "sub", "deeper", "x.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(newFile));
+            File.WriteAllText(newFile, "new");
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "sub", "deeper"), "");
+            Process updater = Run(dir, "LanveBex.Platform.AutoUpdateEx.exe", "3.0.0.0");
+            try
+            {
+                ClickOkUntilExit(updater);
+                Assert.Equal("1.0.0.0", CurrentVersion(dir));
+                Assert.True(File.Exists(newFile));
+                Assert.Empty(Running(dir, "Supercaja.exe"));
+            }
+            finally
+            {
+                foreach (int pid in Running(dir, "Supercaja.exe"))
+                    try { Process.GetProcessById(pid).Kill(); } catch (Exception) { }
+                if (!updater.HasExited) updater.Kill();
+            }
+        }
+
+        static void ClickOkUntilExit(Process updater)
+        {
+            string ok = null;
+            Assert.True(Wait.Until(() => (ok = Xdotool("search --name ^OK$").Trim()) != "", 20000), "no message box");
+            // a click that comes before the box takes input is lost, so it is repeated
+            Assert.True(Wait.Until(() =>
+            {
+                Xdotool("mousemove --window " + ok.Split('\n')[0] + " 5 5 click 1");
+                return updater.WaitForExit(1000);
+            }, 10000), "the updater did not close");
         }
 
         static string Xdotool(string args)

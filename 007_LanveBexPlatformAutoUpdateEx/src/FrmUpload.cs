@@ -75,8 +75,16 @@ namespace LanveBex.Platform.AutoUpdateEx
                             {
                                 if (pi.ProcessName.ToLower() == Path.GetFileNameWithoutExtension(ProgramName).ToLower())
                                 {
-                                    pi.Kill();
-                                    bKiiled = true;
+                                    // A process that is already exiting or cannot be ended throws;
+                                    // it is passed over so the copy still runs.
+                                    try
+                                    {
+                                        pi.Kill();
+                                        bKiiled = true;
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
                                 }
                             }
 
@@ -161,9 +169,13 @@ namespace LanveBex.Platform.AutoUpdateEx
                 }
                 System.Threading.Thread.Sleep(500 * 3);
             }
-            catch (Exception ex)
+            // A failure in a sub-folder reaches the top call, which keeps the old version and the
+            // new files and closes.
+            catch (Exception ex) when (strDirPath == Environment.CurrentDirectory + @"\TempFiles\NewFiles")
             {
                 MessageBox.Show("复制新文件失败，请检测程序是否退出，错误信息:\n" + ex.Message);
+                this.BeginInvoke(new MethodInvoker(this.Close));
+                return;
             }
 
             if (strDirPath != Environment.CurrentDirectory + @"\TempFiles\NewFiles")
