@@ -236,6 +236,14 @@ namespace Tests
                 host.Location = new Point(50, 50);
                 Pump(200);
                 Assert.True(toast.IsDisposed);
+
+                // a message longer than the toast is the title's tooltip
+                string message = new string('x', 100);
+                using (var tipped = new ToastForm("title", message, false, new Point(0, 0), host, -1))
+                {
+                    var components = (System.ComponentModel.IContainer)typeof(ToastForm).GetField("components", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tipped);
+                    Assert.Equal(message, components.Components.OfType<ToolTip>().Single().GetToolTip(tipped.Controls.Find("t_title", true)[0]));
+                }
             }
             finally
             {

@@ -42,7 +42,7 @@ namespace Popups {
             // Any move of frm closes the toast.
             this.ths.LocationChanged += boxlocationchange;
             this.ShowInTaskbar = false;
-            this.timer = new Timer();
+            this.timer = new Timer(this.components);
             // -1 means unlimited: Tick is never wired and lifetime stays false, so hover, leave
             // and focus loss leave the timer alone.
             if (s != -1)
@@ -57,7 +57,7 @@ namespace Popups {
             this.m_aeroEnabled = false;
             if (message.Length > MAX_CHAR.Length)
             {
-                new System.Windows.Forms.ToolTip();
+                new System.Windows.Forms.ToolTip(this.components).SetToolTip(this.t_title, message);
             }
             this.t_title.Text = title;
             // Manual start position keeps Location at c when the form is shown.
@@ -236,6 +236,7 @@ namespace Popups {
             {
                 this.components.Dispose();
             }
+            if (disposing && (this.ths != null)) this.ths.LocationChanged -= this.boxlocationchange;
             base.Dispose(disposing);
         }
 
