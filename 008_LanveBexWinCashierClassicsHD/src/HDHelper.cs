@@ -16,7 +16,7 @@ namespace LanveBex.Win.Cashier.Classics.HD
         try
         {
             // Winmgmt是WMI服务的名称
-            ServiceController sc = new ServiceController("Winmgmt");
+            using ServiceController sc = new ServiceController("Winmgmt");
             
             // 先停止服务（如果正在运行）
             if (sc.Status == ServiceControllerStatus.Running)
@@ -47,11 +47,12 @@ namespace LanveBex.Win.Cashier.Classics.HD
             RestartWmiService();
             
             // 创建管理对象
-            ManagementObjectSearcher s = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
+            using ManagementObjectSearcher s = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
+            using ManagementObjectCollection media = s.Get();
             string HardDiskId = null;
             
             // 提取序列号
-            foreach (ManagementObject mo in s.Get())
+            foreach (ManagementObject mo in media)
             {
                 // A null SerialNumber throws here and the catch returns "". Only the first row is
                 // read.
