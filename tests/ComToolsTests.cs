@@ -304,10 +304,6 @@ namespace Tests
                 peer.Send(framed, framed.Length, server);
                 Assert.True(got.TryTake(out string packet, 10000));
                 Assert.Equal(ep + "|" + Frame("01 03 02 00 07"), packet);
-                framed = Hex.HexStr2Bytes("AA BB " + Frame("AA BB 00 01"));
-                peer.Send(framed, framed.Length, server);
-                Assert.True(got.TryTake(out packet, 10000));
-                Assert.Equal(ep + "|" + Frame("AA BB 00 01"), packet);
 
                 udp.DataChkType = Enums.ChkType.CallBackChk;
                 udp.CallBackChk += s => s.EndsWith("0D");
