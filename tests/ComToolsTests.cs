@@ -268,10 +268,11 @@ namespace Tests
                 Assert.True(disconnected.TryTake(out _, 10000));
                 client.DataChkType = Enums.ChkType.Char;
                 client.SpitString = "0D 0A";
-                Assert.True(client.Start("127.0.0.1", port), client.LastErrorMsg);
-                Assert.True(connected.TryTake(out string id2, 10000));
                 while (clientGot.TryTake(out _)) { }
-                server.SendMsg(id2, Hex.HexStr2Bytes("33 0D 0A"));
+                // the server greets the client from its connect handler
+                server.ClientConnected += id => server.SendMsg(id, Hex.HexStr2Bytes("33 0D 0A"));
+                Assert.True(client.Start("127.0.0.1", port), client.LastErrorMsg);
+                Assert.True(connected.TryTake(out _, 10000));
                 Assert.True(clientGot.TryTake(out a, 10000));
                 Assert.Equal("33 0D 0A", a);
                 Assert.False(clientGot.TryTake(out a, 500));

@@ -279,9 +279,10 @@ namespace LanveBex.ComTools.Client
         /// <param name="client"></param>
         private void TcpServer_Connected( TouchSocket.Sockets.SocketClient client)
         {
+            // Registered before the events, so a handler can send to the new client at once.
+            AddClient(client);
             ClientConnectedEx?.Invoke(client);
             ClientConnected?.Invoke(client.Id);
-            AddClient(client);
             Debug.WriteLine("连接" + client.Id);
         }
         #endregion 启动
