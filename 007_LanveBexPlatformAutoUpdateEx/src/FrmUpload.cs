@@ -73,18 +73,18 @@ namespace LanveBex.Platform.AutoUpdateEx
                             Process[] processArray = Process.GetProcesses();
                             foreach (Process pi in processArray)
                             {
-                                if (pi.ProcessName.ToLower() == Path.GetFileNameWithoutExtension(ProgramName).ToLower())
+                                // A process that exits meanwhile (its name can no longer be read)
+                                // or cannot be ended throws; it is passed over so the copy still runs.
+                                try
                                 {
-                                    // A process that is already exiting or cannot be ended throws;
-                                    // it is passed over so the copy still runs.
-                                    try
+                                    if (pi.ProcessName.ToLower() == Path.GetFileNameWithoutExtension(ProgramName).ToLower())
                                     {
                                         pi.Kill();
                                         bKiiled = true;
                                     }
-                                    catch (Exception)
-                                    {
-                                    }
+                                }
+                                catch (Exception)
+                                {
                                 }
                             }
 
