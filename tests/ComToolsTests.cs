@@ -268,7 +268,8 @@ namespace Tests
                 Assert.True(disconnected.TryTake(out _, 10000));
                 client.DataChkType = Enums.ChkType.Char;
                 client.SpitString = "0D 0A";
-                while (clientGot.TryTake(out _)) { }
+                // the replies to the two SendMsgSyn calls reach DataReviced too, on worker tasks
+                Assert.True(clientGot.TryTake(out _, 10000) && clientGot.TryTake(out _, 10000));
                 // the server greets the client from its connect handler
                 server.ClientConnected += id => server.SendMsg(id, Hex.HexStr2Bytes("33 0D 0A"));
                 Assert.True(client.Start("127.0.0.1", port), client.LastErrorMsg);
