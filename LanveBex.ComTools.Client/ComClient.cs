@@ -495,14 +495,13 @@ namespace LanveBex.ComTools.Client
         /// <returns></returns>
         public string SendMsg(byte[] bytes)
         {
-            DateTime dteStart;
             // Cleared before writing so that only a packet arriving after this point counts as the
             // reply.
             strLastReviceMsg = "";
 
-            dteStart = DateTime.Now;
-            bool blTrue = SendMsgSyn(bytes);
-            if (!blTrue)
+            DateTime dteStart = DateTime.Now;
+            bool blSent = SendMsgSyn(bytes);
+            if (!blSent)
             {
                 return null;
             }
@@ -570,9 +569,9 @@ namespace LanveBex.ComTools.Client
                 List<string> serials = new List<string>();
                 // Lists devices whose names contain "(COM". Each entry is the description, a dot,
                 // then the port name.
-                using (ManagementObjectSearcher computerNames = new ManagementObjectSearcher("select * from Win32_PnPEntity"))
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_PnPEntity"))
                 {
-                    ManagementObjectCollection collection = computerNames.Get();
+                    ManagementObjectCollection collection = searcher.Get();
                     foreach (ManagementObject manage in collection)
                     {
                         if (manage.Properties["Name"].Value != null)
@@ -636,9 +635,7 @@ namespace LanveBex.ComTools.Client
             System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
             byte[] byteArray = new byte[] { (byte)asciiCode };
 
-            string strCharacter = asciiEncoding.GetString(byteArray);
-
-            return strCharacter;
+            return asciiEncoding.GetString(byteArray);
         }
 
         private int Hex2Int(string strHex)

@@ -95,7 +95,7 @@ namespace LanveBex.ComTools.Client
             strHex = strHex.Substring(strHex.Length - 8, 8);
             for (var i = 3; i > 0; i--)
             {
-                strHex = strHex.Insert(i * (2), " ");
+                strHex = strHex.Insert(i * 2, " ");
             }
             return strHex;
         }
@@ -170,7 +170,7 @@ namespace LanveBex.ComTools.Client
             byte[] array = BitConverter.GetBytes(intHexValue);
             float fValue = BitConverter.ToSingle(array, 0);
             // Rounded to iDigits places, 2 by default, for example 0x3F9D70A4 (1.23) gives 1.23.
-            return Math.Round(Convert.ToDouble(fValue), iDigits); ;
+            return Math.Round(Convert.ToDouble(fValue), iDigits);
         }
 
         /// <summary>
@@ -197,11 +197,11 @@ namespace LanveBex.ComTools.Client
             {
                 // The two bytes are swapped, turned into 16 bits and reversed, so bit 0 of the
                 // first byte comes first.
-                return Reversal(Convert.ToString((Convert.ToInt16(strHex.Split(' ')[1], 16)), 2).PadLeft(8, '0') + Convert.ToString((Convert.ToInt16(strHex.Split(' ')[0], 16)), 2).PadLeft(8, '0'));
+                return Reversal(Convert.ToString(Convert.ToInt16(strHex.Split(' ')[1], 16), 2).PadLeft(8, '0') + Convert.ToString(Convert.ToInt16(strHex.Split(' ')[0], 16), 2).PadLeft(8, '0'));
             }
             else
             {
-                return Reversal(Convert.ToString((Convert.ToInt16(strHex, 16)), 2).PadLeft(8, '0'));
+                return Reversal(Convert.ToString(Convert.ToInt16(strHex, 16), 2).PadLeft(8, '0'));
             }
         }
 
@@ -214,7 +214,7 @@ namespace LanveBex.ComTools.Client
         {
             strByteString = Reversal(strByteString);
             // Undoes Hex2ByteString; the input must hold at least 16 bits.
-            return (Int2Hex((Convert.ToInt16(strByteString.Substring(8, 8), 2)))).Substring(3, 2) + " " + Int2Hex((Convert.ToInt16(strByteString.Substring(0, 8), 2))).Substring(3, 2);
+            return Int2Hex(Convert.ToInt16(strByteString.Substring(8, 8), 2)).Substring(3, 2) + " " + Int2Hex(Convert.ToInt16(strByteString.Substring(0, 8), 2)).Substring(3, 2);
         }
 
         /// <summary>
@@ -259,7 +259,7 @@ namespace LanveBex.ComTools.Client
             {
                 strHex = strHex + Common.Int2HexEx(value) + " ";
             }
-            return strHex.Trim(); ;
+            return strHex.Trim();
         }
 
         /// <summary>
@@ -277,9 +277,7 @@ namespace LanveBex.ComTools.Client
             System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
             byte[] byteArray = new byte[] { (byte)asciiCode };
 
-            string strCharacter = asciiEncoding.GetString(byteArray);
-
-            return (strCharacter);
+            return asciiEncoding.GetString(byteArray);
         }
 
         /// <summary>
@@ -351,7 +349,7 @@ namespace LanveBex.ComTools.Client
 
             for (i = 0; i < len; i++)
             {
-                CRC ^= ((int)bytes[i]);
+                CRC ^= bytes[i];
                 for (j = 0; j < 8; j++)
                 {
                     int TT = CRC & 1;

@@ -313,8 +313,7 @@ namespace LanveBex.ComTools.Client
                 if (strCaches.Length - i < iLen + 6)
                 {
                     // 截取1段字符串
-                    string strSends1 = getSplitStrByIndex(strCaches, i, strCaches.Length - 1);
-                    return strSends1;
+                    return getSplitStrByIndex(strCaches, i, strCaches.Length - 1);
                 }
 
                 string strSends = getSplitStrByIndex(strCaches, i, i + iLen + 6 - 1);
@@ -325,8 +324,7 @@ namespace LanveBex.ComTools.Client
             if (i < strCaches.Length)
             {
                 // 截取1段字符串
-                string strSends1 = getSplitStrByIndex(strCaches, i, strCaches.Length - 1);
-                return strSends1;
+                return getSplitStrByIndex(strCaches, i, strCaches.Length - 1);
             }
 
             return "";

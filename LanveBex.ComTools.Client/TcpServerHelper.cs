@@ -196,13 +196,13 @@ namespace LanveBex.ComTools.Client
             service.Start();
         }
 
-        private void TcpServer_DisConnectedEx(string iClientID, string strMsg)
+        private void TcpServer_DisConnectedEx(string strClientID, string strMsg)
         {
-            ClientDisconnected?.Invoke(iClientID);
+            ClientDisconnected?.Invoke(strClientID);
             // Removing the entry discards any unflushed partial packet for that client.
-            RemoveClient(iClientID);
-            Debug.WriteLine(DateTime.Now + "断开连接"+ iClientID+"，消息："+strMsg);
-            A0Function.SaveLog("断开连接"  + iClientID, A0Function.LogType.Runtime);
+            RemoveClient(strClientID);
+            Debug.WriteLine(DateTime.Now + "断开连接"+ strClientID+"，消息："+strMsg);
+            A0Function.SaveLog("断开连接"  + strClientID, A0Function.LogType.Runtime);
         }
 
         private void TcpServer_Exceptioned(string strMsg)

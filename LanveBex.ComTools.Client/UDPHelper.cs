@@ -142,7 +142,7 @@ namespace LanveBex.ComTools.Client
                             var receiveBytes = udpClient.Receive(ref groupEP);
                             var dat = new byte[receiveBytes.Length];
                             Array.Copy(receiveBytes, dat, receiveBytes.Length); // 优化拷贝异常
-                            TcpServer_MsgReviced(dat, groupEP.Address + ":" + groupEP.Port);
+                            UdpServer_MsgReviced(dat, groupEP.Address + ":" + groupEP.Port);
                         }
                     }
                     catch (SocketException ex)
@@ -190,11 +190,11 @@ namespace LanveBex.ComTools.Client
 
 
         /// <summary>
-        ///     TCPSERVER接收数据方法
+        ///     UDP接收数据方法
         /// </summary>
         /// <param name="buffer"></param>
         /// <param name="strEndPort"></param>
-        private void TcpServer_MsgReviced(byte[] buffer, string strEndPort)
+        private void UdpServer_MsgReviced(byte[] buffer, string strEndPort)
         {
             // Every datagram waits 5 ms on the receive thread before it is handled, so a burst of
             // packets piles up at 5 ms each.
@@ -207,7 +207,7 @@ namespace LanveBex.ComTools.Client
             AddClient(strEndPort);
 
 
-            var clientInfo = GetTcpClientByID(strEndPort);
+            var clientInfo = GetClientByEndPort(strEndPort);
             lock (clientInfo)
             {
                 switch (DataChkType)
@@ -262,11 +262,11 @@ namespace LanveBex.ComTools.Client
         /// <returns></returns>
         public string SendMsgSyn(string strEndPort, byte[] bytes)
         {
-            var client = GetTcpClientByID(strEndPort);
+            var client = GetClientByEndPort(strEndPort);
             if (client == null)
             {
                 AddClient(strEndPort);
-                client = GetTcpClientByID(strEndPort);
+                client = GetClientByEndPort(strEndPort);
             }
 
             // The reply slot is cleared before sending, so only a frame raised after this point
@@ -315,11 +315,11 @@ namespace LanveBex.ComTools.Client
         /// <summary>
         ///     通过ID获取客户端对象
         /// </summary>
-        /// <param name="strTcpClientID"></param>
+        /// <param name="strEndPort"></param>
         /// <returns></returns>
-        private UDPClientModel GetTcpClientByID(string strTcpClientID)
+        private UDPClientModel GetClientByEndPort(string strEndPort)
         {
-            var clients = lstClients.Where(m => m.EndPort == strTcpClientID).ToList();
+            var clients = lstClients.Where(m => m.EndPort == strEndPort).ToList();
             if (clients.Count > 0)
                 return clients[0];
             return null;
@@ -372,8 +372,8 @@ namespace LanveBex.ComTools.Client
                 strHexOld = strHexOld + " " + strHexTemp;
                 strHexOld = strHexOld.Trim().Replace("  ", " ");
 
-                var blFinded = CallBackChk?.Invoke(strHexOld);
-                if (blFinded.GetValueOrDefault())
+                var blFound = CallBackChk?.Invoke(strHexOld);
+                if (blFound.GetValueOrDefault())
                 {
                     SendMsgReviced(strHexOld, client);
 
@@ -488,8 +488,7 @@ namespace LanveBex.ComTools.Client
                         {
                             lock (client)
                             {
-                                var time = DateTime.Now - client.LastReviceTime;
-                                var dT = time.TotalMilliseconds;
+                                var dT = (DateTime.Now - client.LastReviceTime).TotalMilliseconds;
                                 if (DataChkType == Enums.ChkType.Span)
                                     if (dT >= PkgSpan && client.DataBufferCache.Length > 0)
                                     {
