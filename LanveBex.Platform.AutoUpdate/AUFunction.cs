@@ -20,8 +20,7 @@ namespace LanveBex.Platform.AutoUpdate
         {
             get
             {
-                string baseDir = Assembly.GetExecutingAssembly().Location.ToLower().Replace((Assembly.GetExecutingAssembly().GetName().Name + ".dll").ToLower(), "");
-                return baseDir;
+                return Assembly.GetExecutingAssembly().Location.ToLower().Replace((Assembly.GetExecutingAssembly().GetName().Name + ".dll").ToLower(), "");
             }
         }
         #region 日志方法
@@ -65,7 +64,7 @@ namespace LanveBex.Platform.AutoUpdate
                     Directory.CreateDirectory(pathDir);
                 }
                 string strSplitStart = "-----------------------------开始---------------------------------";
-                string strSplitEnd = "-----------------------------结束---------------------------------"; ;
+                string strSplitEnd = "-----------------------------结束---------------------------------";
                 logString = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + ":" + "\r\n" + logString;
                 string fileName = pathDir + GetFileName(type);
                 if (!File.Exists(fileName))
@@ -197,16 +196,16 @@ namespace LanveBex.Platform.AutoUpdate
             if (key.Length < 16) throw new Exception("指定的密钥长度不能少于16位。");
             if (key.Length > 32) throw new Exception("指定的密钥长度不能多于32位。");
             if (key.Length != 16 && key.Length != 24 && key.Length != 32) throw new Exception("指定的密钥长度不明确。");
-            var plainBytes = Encoding.UTF8.GetBytes(key);
+            var keyArray = Encoding.UTF8.GetBytes(key);
             var toEncryptArray = Encoding.UTF8.GetBytes(plainStr);
             using (var rm = new RijndaelManaged())
             {
                 rm.IV = string.IsNullOrEmpty(iv) ? Encoding.UTF8.GetBytes(key.Substring(0, 16)) : Encoding.UTF8.GetBytes(iv);
-                rm.Key = plainBytes;
+                rm.Key = keyArray;
                 rm.Mode = string.IsNullOrEmpty(iv) ? CipherMode.ECB : CipherMode.CBC;
                 rm.Padding = PaddingMode.PKCS7;
-                var cSharpEncrypt = rm.CreateEncryptor();
-                var resultArray = cSharpEncrypt.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+                var cryptoTransform = rm.CreateEncryptor();
+                var resultArray = cryptoTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
                 return Convert.ToBase64String(resultArray, 0, resultArray.Length);
             }
         }
@@ -225,16 +224,16 @@ namespace LanveBex.Platform.AutoUpdate
             if (key.Length < 16) throw new Exception("指定的密钥长度不能少于16位。");
             if (key.Length > 32) throw new Exception("指定的密钥长度不能多于32位。");
             if (key.Length != 16 && key.Length != 24 && key.Length != 32) throw new Exception("指定的密钥长度不明确。");
-            byte[] plainBytes = Encoding.UTF8.GetBytes(key);
+            byte[] keyArray = Encoding.UTF8.GetBytes(key);
             var toEncryptArray = Convert.FromBase64String(encryptStr);
             using (var rm = new RijndaelManaged())
             {
                 rm.IV = string.IsNullOrEmpty(iv) ? Encoding.UTF8.GetBytes(key.Substring(0, 16)) : Encoding.UTF8.GetBytes(iv);
-                rm.Key = plainBytes;
+                rm.Key = keyArray;
                 rm.Mode = string.IsNullOrEmpty(iv) ? CipherMode.ECB : CipherMode.CBC;
                 rm.Padding = PaddingMode.PKCS7;
-                var RMCrypto = rm.CreateDecryptor();
-                var resultArray = RMCrypto.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+                var cryptoTransform = rm.CreateDecryptor();
+                var resultArray = cryptoTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
                 return Encoding.UTF8.GetString(resultArray);
             }
         }
@@ -259,11 +258,10 @@ namespace LanveBex.Platform.AutoUpdate
         /// <returns>加密后字符</returns>
         public static string MD5Encrypt32(string strEnString)
         {
-            string cl = strEnString;
             string pwd = "";
             MD5 md5 = MD5.Create(); //实例化一个md5对像
             // 加密后是一个字节类型的数组，这里要注意编码UTF8/Unicode等的选择　
-            byte[] s = md5.ComputeHash(Encoding.UTF8.GetBytes(cl));
+            byte[] s = md5.ComputeHash(Encoding.UTF8.GetBytes(strEnString));
             for (int i = 0; i < s.Length; i++)
             {
                 // 将得到的字符串使用十六进制类型格式，使用大写（X）则格式后的字符是大写字符 
@@ -279,10 +277,9 @@ namespace LanveBex.Platform.AutoUpdate
         /// <returns>加密后字符</returns>
         public static string MD5Encrypt64(string strEnString)
         {
-            string cl = strEnString;
             MD5 md5 = MD5.Create();//实例化一个md5对像
             // 加密后是一个字节类型的数组，这里要注意编码UTF8/Unicode等的选择　
-            byte[] s = md5.ComputeHash(Encoding.UTF8.GetBytes(cl));
+            byte[] s = md5.ComputeHash(Encoding.UTF8.GetBytes(strEnString));
             return Convert.ToBase64String(s);
         }
 

@@ -109,12 +109,10 @@ namespace LanveBex.Platform.AutoUpdate
                     break;
                 case MsgBoxType.Error:
                     icon = MessageBoxIcon.Error;
-                    icon = MessageBoxIcon.Hand;
                     caption = IsChineseLanguage ? "错误信息Mensaje de error" : "Error message";
                     break;
                 case MsgBoxType.Information:
                     icon = MessageBoxIcon.Information;
-                    icon = MessageBoxIcon.Asterisk;
                     break;
                 case MsgBoxType.Question:
                     icon = MessageBoxIcon.Question;

@@ -146,8 +146,8 @@ namespace LanveBex.Platform.AutoUpdate
                 }
                 //开始下载文件
                 string strSourceFile = FtpServerUrl + "/" + p;
-                var requestPath = helper.Download(strSourceFile, strTargetFile);
-                if (requestPath == false)
+                var blDownloaded = helper.Download(strSourceFile, strTargetFile);
+                if (blDownloaded == false)
                 {
                     blIsRunning = false;
                     AUUIFunction.ShowMsg("下载文件失败，错误信息:\nError al descargar el archivo." + helper.ErrMsg);
