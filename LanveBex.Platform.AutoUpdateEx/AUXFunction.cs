@@ -35,7 +35,7 @@ namespace LanveBex.Platform.AutoUpdateEx
                 if (!Directory.Exists(strLogPath))
                     Directory.CreateDirectory(strLogPath);
 
-                string tilteString = "-----------------------------开始---------------------------------";
+                string titleString = "-----------------------------开始---------------------------------";
                 string endsString = "-----------------------------结束---------------------------------";
 
                 logString = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + ":\r\n" + logString;
@@ -43,14 +43,14 @@ namespace LanveBex.Platform.AutoUpdateEx
 
                 if (!File.Exists(strFilePath))
                 {
-                    System.IO.File.WriteAllText(strFilePath, "\r\n" + tilteString + "\r\n" + logString + "\r\n" + endsString + "\r\n");
+                    System.IO.File.WriteAllText(strFilePath, "\r\n" + titleString + "\r\n" + logString + "\r\n" + endsString + "\r\n");
                 }
                 else
                 {
                     using (StreamWriter sw = new StreamWriter(strFilePath, true))
                     {
                         sw.WriteLine(" ");
-                        sw.WriteLine(tilteString);
+                        sw.WriteLine(titleString);
                         sw.WriteLine(logString);
                         sw.WriteLine(endsString);
                     }
@@ -134,9 +134,9 @@ namespace LanveBex.Platform.AutoUpdateEx
             {
                 throw new Exception("未找到配置文件" + cfgPath + "\\" + fileName);
             }
-            DataSet dtContent = new DataSet();
-            dtContent.ReadXml(cfgPath + "\\" + fileName);
-            return dtContent;
+            DataSet dsContent = new DataSet();
+            dsContent.ReadXml(cfgPath + "\\" + fileName);
+            return dsContent;
         }
 
         /// <summary>
@@ -274,11 +274,10 @@ namespace LanveBex.Platform.AutoUpdateEx
         /// <returns></returns>
         public static string MD5Encrypt32(string strEnString)
         {
-            string pwd = strEnString;
             string sMd5Pwd = "";//取得加密后的密码
             MD5 md5 = MD5.Create();//实例化一个md5对像
                                    // 加密后是一个字节类型的数组，这里要注意编码UTF8/Unicode等的选择　
-            byte[] bfPwd = md5.ComputeHash(Encoding.UTF8.GetBytes(pwd));
+            byte[] bfPwd = md5.ComputeHash(Encoding.UTF8.GetBytes(strEnString));
             for (int i = 0; i < bfPwd.Length; i++)
             {
                 // 将得到的字节使用十六进制格式，X2格式后的字符是大写字母
@@ -296,10 +295,9 @@ namespace LanveBex.Platform.AutoUpdateEx
         /// <returns></returns>
         public static string MD5Encrypt64(string strEnString)
         {
-            string pwd = strEnString;
             MD5 md5 = MD5.Create();//实例化一个md5对像
                                    // 加密后是一个字节类型的数组，这里要注意编码UTF8/Unicode等的选择　
-            byte[] bfPwd = md5.ComputeHash(Encoding.UTF8.GetBytes(pwd));
+            byte[] bfPwd = md5.ComputeHash(Encoding.UTF8.GetBytes(strEnString));
             return Convert.ToBase64String(bfPwd);
         }
         #endregion

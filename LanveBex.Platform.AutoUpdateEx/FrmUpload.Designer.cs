@@ -77,7 +77,7 @@ namespace LanveBex.Platform.AutoUpdateEx
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "商铺管理supercaja";
             this.TopMost = true;
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.FrmUpload_Load);
             this.ResumeLayout(false);
 
         }

@@ -27,7 +27,7 @@ namespace LanveBex.Platform.AutoUpdateEx
             this.Text = strNewVersion;
         }
         private string strNewVersionCode = "";
-        private void Form1_Load(object sender, EventArgs e)
+        private void FrmUpload_Load(object sender, EventArgs e)
         {
             DealUpdate();
         }
@@ -69,7 +69,7 @@ namespace LanveBex.Platform.AutoUpdateEx
                     {
                         while(true)
                         {
-                            bool bKiiled = false;
+                            bool blKilled = false;
                             Process[] processArray = Process.GetProcesses();
                             foreach (Process pi in processArray)
                             {
@@ -80,7 +80,7 @@ namespace LanveBex.Platform.AutoUpdateEx
                                     if (pi.ProcessName.ToLower() == Path.GetFileNameWithoutExtension(ProgramName).ToLower())
                                     {
                                         pi.Kill();
-                                        bKiiled = true;
+                                        blKilled = true;
                                     }
                                 }
                                 catch (Exception)
@@ -88,7 +88,7 @@ namespace LanveBex.Platform.AutoUpdateEx
                                 }
                             }
 
-                            if(bKiiled)
+                            if(blKilled)
                             {
                                 System.Threading.Thread.Sleep(100);
                             }
@@ -131,9 +131,9 @@ namespace LanveBex.Platform.AutoUpdateEx
             {
                 throw new Exception("未找到配置文件" + cfgPath + "\\" + fileName);
             }
-            DataSet dtContent = new DataSet();
-            dtContent.ReadXml(cfgPath + "\\" + fileName);
-            return dtContent;
+            DataSet dsContent = new DataSet();
+            dsContent.ReadXml(cfgPath + "\\" + fileName);
+            return dsContent;
         }
         #endregion
         /// <summary>
@@ -188,9 +188,9 @@ namespace LanveBex.Platform.AutoUpdateEx
                 //将配置文件中的版本更改成最新的
                 SaveNewVersion();
 
-                string static1 = Environment.CurrentDirectory + @"\TempFiles\NewFiles";
-                Directory.Delete(static1, true); //删除文件目录
-                Directory.CreateDirectory(static1);//创建文件夹
+                string strNewFilesDir = Environment.CurrentDirectory + @"\TempFiles\NewFiles";
+                Directory.Delete(strNewFilesDir, true); //删除文件目录
+                Directory.CreateDirectory(strNewFilesDir);//创建文件夹
 
                 label1.Text="更新完成！";
 
