@@ -23,14 +23,14 @@ namespace Popups {
         private const int WM_ACTIVATEAPP = 0x001C;
         private Timer timer;
         private bool lifetime;
-        private Control ths;
+        private Control host;
         private Label t_title;
         private Timer timer1;
         private Timer timer2;
         private Panel panel2;
 
         bool isdark = false;
-        public ToastForm(string title, string message, bool error, Point c, Control frm, int s, bool dark = false )
+        public ToastForm(string title, string message, bool error, Point location, Control frm, int seconds, bool dark = false )
         {
             InitializeComponent();
             if(dark) {
@@ -38,18 +38,18 @@ namespace Popups {
                 this.t_title.ForeColor = SystemColors.ScrollBar;
                 isdark = true;
             }
-            this.ths = frm;
+            this.host = frm;
             // Any move of frm closes the toast.
-            this.ths.LocationChanged += boxlocationchange;
+            this.host.LocationChanged += boxlocationchange;
             this.ShowInTaskbar = false;
             this.timer = new Timer(this.components);
             // -1 means unlimited: Tick is never wired and lifetime stays false, so hover, leave
             // and focus loss leave the timer alone.
-            if (s != -1)
+            if (seconds != -1)
             {
                 this.lifetime = true;
-                // Seconds to milliseconds, e.g. s = 2 gives 2000.
-                this.timer.Interval = s * 1000;
+                // Seconds to milliseconds, e.g. 2 gives 2000.
+                this.timer.Interval = seconds * 1000;
                 this.timer.Tick += this.Timer_Tick;
             }
             // Losing focus restarts the countdown, the same as the mouse leaving.
@@ -60,11 +60,11 @@ namespace Popups {
                 new System.Windows.Forms.ToolTip(this.components).SetToolTip(this.t_title, message);
             }
             this.t_title.Text = title;
-            // Manual start position keeps Location at c when the form is shown.
+            // Manual start position keeps the form at the given location when it is shown.
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
-            this.Location = c;
+            this.Location = location;
             // The countdown starts here, so it includes the fade-in.
-            if (s != -1)
+            if (seconds != -1)
             {
                 this.timer.Start();
             }
@@ -178,7 +178,7 @@ namespace Popups {
             if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT && System.Environment.OSVersion.Version.Major >= 6)
             {
                 int enabled = 0; DwmIsCompositionEnabled(ref enabled);
-                return (enabled == 1) ? true : false;
+                return enabled == 1;
             }
             return false;
         }
@@ -225,10 +225,7 @@ namespace Popups {
             public int topHeight;
             public int bottomHeight;
         }
-        // Fields
         private IContainer components = null;
-
-        // Methods
 
         protected override void Dispose(bool disposing)
         {
@@ -236,7 +233,7 @@ namespace Popups {
             {
                 this.components.Dispose();
             }
-            if (disposing && (this.ths != null)) this.ths.LocationChanged -= this.boxlocationchange;
+            if (disposing && (this.host != null)) this.host.LocationChanged -= this.boxlocationchange;
             base.Dispose(disposing);
         }
 
@@ -249,14 +246,14 @@ namespace Popups {
             this.panel2 = new Panel();
             this.panel2.SuspendLayout();
             base.SuspendLayout();
-            this.t_title.BackColor = Color.FromArgb(0x40, 0x40, 0x40);
+            this.t_title.BackColor = Color.FromArgb(64, 64, 64);
             this.t_title.Dock = DockStyle.Fill;
             this.t_title.Font = new Font("微软雅黑", 12f, FontStyle.Bold, GraphicsUnit.Point, 0);
             this.t_title.ForeColor = Color.White;
             this.t_title.Location = new Point(0, 0);
             this.t_title.Margin = new Padding(2, 0, 2, 0);
             this.t_title.Name = "t_title";
-            this.t_title.Size = new Size(310, 0x2d);
+            this.t_title.Size = new Size(310, 45);
             this.t_title.TabIndex = 0;
             this.t_title.Text = "Title";
             this.t_title.TextAlign = ContentAlignment.MiddleLeft;
@@ -269,14 +266,14 @@ namespace Popups {
             this.panel2.Location = new Point(0, 0);
             this.panel2.Margin = new Padding(8, 8, 8, 8);
             this.panel2.Name = "panel2";
-            this.panel2.Size = new Size(310, 0x2d);
+            this.panel2.Size = new Size(310, 45);
             this.panel2.TabIndex = 5;
             this.panel2.MouseHover += this.t_title_MouseHover;
             this.panel2.MouseLeave += this.t_title_MouseLeave;
             base.AutoScaleDimensions = new SizeF(6f, 12f);
             base.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = Color.Gainsboro;
-            base.ClientSize = new Size(310, 0x2d);
+            base.ClientSize = new Size(310, 45);
             base.Controls.Add(this.panel2);
             base.FormBorderStyle = FormBorderStyle.None;
             base.Margin = new Padding(2, 2, 2, 2);

@@ -39,15 +39,15 @@ namespace ixrira.Toaster
             bool dark = false;
             if (theme == ToastTheme.DARK) { dark = true; }
             // 7 seconds applies only to a value outside the three durations.
-            int l = 7;
+            int seconds = 7;
             switch (length)
             {
-                case ToastDuration.SHORT: l = 2; break;
-                case ToastDuration.LONG: l = 5; break;
+                case ToastDuration.SHORT: seconds = 2; break;
+                case ToastDuration.LONG: seconds = 5; break;
                 // -1 tells ToastForm to use no close timer.
-                case ToastDuration.INDEFINITE: l = -1; break;
+                case ToastDuration.INDEFINITE: seconds = -1; break;
             }
-            dialog = new ToastForm(title, "", error, p, context, l, dark );
+            dialog = new ToastForm(title, "", error, p, context, seconds, dark );
             dialog.Show();
 
         }
