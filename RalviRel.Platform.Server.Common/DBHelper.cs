@@ -181,7 +181,7 @@ namespace RalviRel.Platform.Server.Common
                     if (dr.RowState == DataRowState.Added)
                     {
                         string sql = "Insert into " + quotedTable + "(";
-                        string sqlVaules = " Values(";
+                        string sqlValues = " Values(";
                         foreach (DataColumn col in dt.Columns)
                         {
                             // Columns with no metadata row are skipped, so extra client-only
@@ -195,7 +195,7 @@ namespace RalviRel.Platform.Server.Common
                             if (drCol["Colstat"].ToInt() == 0 && cValue != null)
                             {
                                 sql += QuoteName(col.ColumnName) + ",";
-                                sqlVaules += cValue;
+                                sqlValues += cValue;
                             }
                         }
                         // Drops the trailing comma after the last column name; every value from
@@ -203,8 +203,8 @@ namespace RalviRel.Platform.Server.Common
                         // trimmed the same way.
                         sql = sql.Substring(0, sql.Length - 1);
                         sql += ")";
-                        sqlVaules = sqlVaules.Substring(0, sqlVaules.Length - 1);
-                        sql += sqlVaules + ")";
+                        sqlValues = sqlValues.Substring(0, sqlValues.Length - 1);
+                        sql += sqlValues + ")";
                         sqlList.Add(sql);
                     }
                     if (dr.RowState == DataRowState.Modified)
