@@ -18,12 +18,12 @@ namespace RalviRel.Platform.IC.Common
             EndpointAddress ea = new EndpointAddress(new Uri(string.IsNullOrEmpty(strUrl)? GetUrl():strUrl), EndpointIdentity.CreateDnsIdentity("RalviRel"));
             ChannelFactory<T> channelFactory = new ChannelFactory<T>(new WSHttpBinding()
             {
-                MaxReceivedMessageSize = 2147483647L,
-                MaxBufferPoolSize = 2147483647L,
+                MaxReceivedMessageSize = int.MaxValue,
+                MaxBufferPoolSize = int.MaxValue,
                 ReaderQuotas = new System.Xml.XmlDictionaryReaderQuotas()
                 {
-                    MaxStringContentLength = 2147483647,
-                    MaxArrayLength = 2147483647
+                    MaxStringContentLength = int.MaxValue,
+                    MaxArrayLength = int.MaxValue
                 },
                 Security = new WSHttpSecurity()
                 {
@@ -32,8 +32,7 @@ namespace RalviRel.Platform.IC.Common
             }, ea);
             System.ServiceModel.Description.ClientCredentials cc = channelFactory.Endpoint.Behaviors.Find<System.ServiceModel.Description.ClientCredentials>();
             channelFactory.Endpoint.Behaviors.Remove(cc);
-            T result = channelFactory.CreateChannel();
-            return result;
+            return channelFactory.CreateChannel();
 
         }
 
