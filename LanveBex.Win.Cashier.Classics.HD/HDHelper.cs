@@ -47,8 +47,8 @@ namespace LanveBex.Win.Cashier.Classics.HD
             RestartWmiService();
             
             // 创建管理对象
-            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
-            using ManagementObjectCollection media = searcher.Get();
+            using ManagementObjectSearcher s = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
+            using ManagementObjectCollection media = s.Get();
             string HardDiskId = null;
             
             // 提取序列号
